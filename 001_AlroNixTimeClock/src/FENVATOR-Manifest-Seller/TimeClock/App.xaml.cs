@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AlroNix.TimeClock;
+
+public partial class App : Application
+{
+}

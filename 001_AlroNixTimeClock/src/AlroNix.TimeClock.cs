@@ -31,7 +31,7 @@ public partial class MainWindow : Window
                 using var weeklyResponse = await http.SendAsync(weeklyRequest);
                 weeklyResponse.EnsureSuccessStatusCode();
                 using var weeklyJson = JsonDocument.Parse(await weeklyResponse.Content.ReadAsStringAsync());
-                if (version != punchRefreshVersion) return;
+                if (version != punchHistoryRequestVersion) return;
                 var root = weeklyJson.RootElement;
                 bool.TryParse(ReadAdminValue(root, "hasIncompletePunches"), out var incomplete);
                 long.TryParse(ReadAdminValue(root, "completedWorkedMinutes"), out var completed);
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             using var totalsResponse = await http.SendAsync(totalsRequest);
             totalsResponse.EnsureSuccessStatusCode();
             using var totalsJson = JsonDocument.Parse(await totalsResponse.Content.ReadAsStringAsync());
-            if (version != punchRefreshVersion) return;
+            if (version != punchHistoryRequestVersion) return;
 
             var entries = punchesJson.RootElement.EnumerateArray().ToArray();
             var dailyTotals = totalsJson.RootElement.EnumerateArray().ToDictionary(x => ReadString(x, "date") ?? "");
@@ -73,11 +73,40 @@ public partial class MainWindow : Window
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException)
         {
-            if (version != punchRefreshVersion) return;
+            if (version != punchHistoryRequestVersion) return;
             total.Text = "Could not load worked hours.";
             message.Text = "Could not load punches. Check the connection or sign in again, then retry with Previous, Current, or Next.";
         }
     }
+
+    private bool punchHistoryWeekly;
+    private DateTime? punchHistoryDate;
+
+    private void RenderPunchHistory(Panel host)
+    {
+        AddScreenHeading(host, "TIME PUNCHES", "Your punches by day or by pay week (Monday to Sunday).", true);
+        var day = punchHistoryDate ?? DateTimeOffset.UtcNow.ToOffset(PayWeekArizonaOffset).Date;
+        var monday = day.AddDays(-(((int)day.DayOfWeek + 6) % 7));
+        var weekly = punchHistoryWeekly;
+        var start = weekly ? monday : day;
+        var end = start.AddDays(weekly ? 7 : 1);
+        var choices = new WrapPanel { Margin = new Thickness(8, 0, 8, 8) };
+        void Choice(string text, bool week, DateTime? date) => choices.Children.Add(NavButton(text, week == weekly && text is "DAY" or "WEEK" ? "#0D83A7" : "#526779", 140, () => { punchHistoryWeekly = week; punchHistoryDate = date; RenderPage(); }));
+        Choice("DAY", false, day);
+        Choice("WEEK", true, day);
+        Choice("PREVIOUS", weekly, start.AddDays(weekly ? -7 : -1));
+        Choice("CURRENT", weekly, null);
+        Choice("NEXT", weekly, start.AddDays(weekly ? 7 : 1));
+        host.Children.Add(choices);
+        host.Children.Add(Label(weekly ? $"PAY WEEK {start:MMMM d} – {end.AddDays(-1):MMMM d, yyyy}" : start.ToString("dddd, MMMM d, yyyy"), 18, "#FFFFFF", true, 4));
+        var message = Label("Loading punches…", 14, "#DCE8F0", false, 6); message.TextWrapping = TextWrapping.Wrap; host.Children.Add(message);
+        var total = Label("", 16, "#B9E9E0", true, 6); total.TextWrapping = TextWrapping.Wrap; host.Children.Add(total);
+        var records = new StackPanel { Margin = new Thickness(8, 0, 8, 8) }; host.Children.Add(records);
+        _ = LoadPunchHistoryAsync(records, message, total, start, end, monday, weekly, punchHistoryRequestVersion, sessionToken!);
+    }
+
+    private static string ArizonaMidnight(DateTime date) =>
+        new DateTimeOffset(date.Date, PayWeekArizonaOffset).ToString("yyyy-MM-dd'T'HH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
 
     private static string PunchDailyTotalText(JsonElement day)
     {
@@ -120,6 +149,8 @@ public partial class MainWindow : Window
         if (receivingDraft!.Photos.Count > 0) host.Children.Add(NavButton("RESUME DRAFT", "#526779", 260, () => { receivingEditing = true; RenderPage(); }));
         var status = Label("Loading your recent receivables…", 15, "#DBE9F3", margin: 12); host.Children.Add(status);
         StackPanel rows = new(); host.Children.Add(rows); _ = LoadReceivingList(rows, status);
+        var staffStatus = Label("Checking receiving permissions…", 15, "#DBE9F3", margin: 12); staffStatus.TextWrapping = TextWrapping.Wrap; host.Children.Add(staffStatus);
+        StackPanel staffRows = new(); host.Children.Add(staffRows); _ = LoadReceivingConfigAsync(staffStatus, staffRows);
     }
     private async Task LoadReceivingList(Panel rows, TextBlock status)
     {
@@ -273,5 +304,16 @@ public partial class MainWindow : Window
             var old = receivingDraft.Photos[index]; receivingDraft.Photos[index] = path; SaveReceivingDraft(); System.IO.File.Delete(old); RenderPage();
         }
         catch (Exception e) when (e is System.IO.IOException or ArgumentException or NotSupportedException) { MessageBox.Show(this, e.Message, "Receiving"); }
+    }
+
+    private ReceivingDraft receivingDraft = new();
+    private string? receivingOwner;
+
+    private sealed class ReceivingDraft
+    {
+        public List<string> Photos { get; set; } = new();
+        public long? Number { get; set; }
+        public long? EditNumber { get; set; }
+        public bool Locked { get; set; }
     }
 }

@@ -113,6 +113,11 @@ public partial class MainWindow : Window
         await CheckUnreadMessagesAsync(false);
     }
 
+    private static string FormatEmergencyUtcForDisplay(string sentAtUtc) =>
+        DateTimeOffset.TryParse(sentAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var sent)
+            ? sent.ToLocalTime().ToString("dddd, MMMM d, yyyy 'at' h:mm tt", CultureInfo.CurrentCulture)
+            : "Time not available";
+
     private void RenderAdminTemporaryPin(Panel host)
     {
         AddScreenHeading(host, "ADMINISTRATION • TEMPORARY PIN", "Select an active employee and issue a 24-hour first-login PIN.", true);

@@ -18,16 +18,6 @@ public partial class MainWindow : Window
     private const string ApiBaseUrl = "https://api.timeclock.example";
     private System.Threading.CancellationTokenSource? notificationPollCts;
 
-    private sealed class AdminDirectoryEmployee
-    {
-        public string EmployeeId { get; set; } = "";
-        public string EmployeeCode { get; set; } = "";
-        public string DisplayName { get; set; } = "";
-        public string JobTitle { get; set; } = "";
-        public bool IsActive { get; set; }
-        public IReadOnlyList<string> EffectiveRoles { get; set; } = [];
-    }
-
     private void ShowAdminEmployeeDialog(bool editing, AdminDirectoryEmployee? target)
     {
         var card = Card();
@@ -50,8 +40,8 @@ public partial class MainWindow : Window
 
         var id = Field("Employee ID (numeric)", target?.EmployeeId ?? "", !editing);
         var name = Field("Name", target?.DisplayName ?? "");
-        var title = Field("Job title (optional)", target?.JobTitle ?? "");
-        var status = new TextBlock { Foreground = BrushFromHex("#FBBF24"), FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 8, 8, 0) };
+        var title = Field("Job title (optional)", target?.MainTitle ?? "");
+        var status = new TextBlock { Foreground = Brush("#FBBF24"), FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 8, 8, 0) };
         form.Children.Add(status);
 
         form.Children.Add(Label("Roles", 14, "#DCE8F0", true, 10, TextAlignment.Left, new Thickness(8, 16, 0, 6)));
@@ -59,7 +49,7 @@ public partial class MainWindow : Window
         var roleBoxes = new List<CheckBox>();
         foreach (var role in AdminEditableRoles())
         {
-            var box = new CheckBox { Content = role, IsChecked = target?.EffectiveRoles.Contains(role) == true, Foreground = BrushFromHex("#E8EDF5"), FontSize = 14, Margin = new Thickness(4, 2, 4, 2) };
+            var box = new CheckBox { Content = role, IsChecked = target?.DutyStatuses.Contains(role) == true, Foreground = Brush("#E8EDF5"), FontSize = 14, Margin = new Thickness(4, 2, 4, 2) };
             roleBoxes.Add(box); roleStack.Children.Add(box);
         }
         form.Children.Add(roleStack);
@@ -84,8 +74,8 @@ public partial class MainWindow : Window
             {
                 var roles = roleBoxes.Where(b => b.IsChecked == true).Select(b => b.Content?.ToString() ?? "").Where(x => x.Length > 0).ToArray();
                 var url = editing
-                    ? $"{ApiBaseUrl}/api/admin/employees/{Uri.EscapeDataString(target!.EmployeeId)}"
-                    : $"{ApiBaseUrl}/api/admin/employees";
+                    ? $"{ApiRoot}/api/admin/employees/{Uri.EscapeDataString(target!.EmployeeId)}"
+                    : $"{ApiRoot}/api/admin/employees";
                 using var request = new HttpRequestMessage(editing ? HttpMethod.Put : HttpMethod.Post, url);
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
                 request.Content = JsonContent.Create(new { employeeId, displayName, jobTitle = jobTitle.Length == 0 ? (string?)null : jobTitle, roles });
@@ -101,7 +91,7 @@ public partial class MainWindow : Window
         });
         actions.Children.Add(cancel); actions.Children.Add(save); form.Children.Add(actions);
         card.Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = form };
-        root.Children.Add(card);
+        RootGrid.Children.Add(card);
     }
 
     private void AddAdminDutyButton(string page, string color, params string[] titles)
@@ -123,18 +113,18 @@ public partial class MainWindow : Window
         HttpResponseMessage? response = null;
         try
         {
-            response = await http.GetAsync(new Uri($"{ApiBaseUrl}/api/time/employees/{Uri.EscapeDataString(targetEmployeeId)}/credentials"));
+            response = await http.GetAsync(new Uri($"{ApiRoot}/api/time/employees/{Uri.EscapeDataString(targetEmployeeId)}/credentials"));
             var json = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode) { MessageBox.Show(this, ReadError(json) ?? "Could not retrieve credentials.", "Credentials", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             HandleHttpStatus(response);
             using var doc = JsonDocument.Parse(json);
             var credentials = doc.RootElement.GetProperty("credentials").EnumerateArray().Select(x => new AdminCredential(x.GetProperty("documentId").GetString()!, x.GetProperty("credentialType").GetString()!, x.GetProperty("contentBytes").GetInt64(), x.GetProperty("uploadedAt").GetDateTimeOffset())).ToList();
-            var details = new StringBuilder($"Employee {employee.EmployeeCode}\n{employee.DisplayName}\n\nCredentials for job-site onboarding:");
+            var details = new StringBuilder($"Employee {employee.EmployeeId}\n{employee.DisplayName}\n\nCredentials for job-site onboarding:");
             if (credentials.Count == 0) details.Append("\nNone uploaded.");
             foreach (var credential in credentials) details.Append($"\n{credential.CredentialType} — {credential.UploadedAt.LocalDateTime:g}, {credential.ContentBytes:N0} bytes");
-            var dialog = new Window { Title = "Credentials", Width = 520, Height = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = BrushFromHex("#0B111D"), Owner = this };
+            var dialog = new Window { Title = "Credentials", Width = 520, Height = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush("#0B111D"), Owner = this };
             var panel = new StackPanel { Margin = new Thickness(20) };
-            panel.Children.Add(new TextBox { Text = details.ToString(), Height = 300, AcceptsReturn = true, IsReadOnly = true, Background = BrushFromHex("#162036"), Foreground = BrushFromHex("#D7E1EC"), FontSize = 15, TextWrapping = TextWrapping.Wrap });
+            panel.Children.Add(new TextBox { Text = details.ToString(), Height = 300, AcceptsReturn = true, IsReadOnly = true, Background = Brush("#162036"), Foreground = Brush("#D7E1EC"), FontSize = 15, TextWrapping = TextWrapping.Wrap });
             foreach (var type in credentials.Select(x => x.CredentialType).Distinct())
             {
                 var datePicker = new DatePicker { Margin = new Thickness(0, 10, 0, 4) };
@@ -153,7 +143,7 @@ public partial class MainWindow : Window
         finally { response?.Dispose(); }
     }
 
-    private void ShowDutyAssignmentDialog(string targetEmployeeId, JsonElement root, AttendanceAssignment current, bool canSelfAssign)
+    private void ShowDutyAssignmentDialog(string targetEmployeeId, JsonElement root, AdminAttendanceAssignment current, bool canSelfAssign)
     {
         var card = Card();
         card.VerticalAlignment = VerticalAlignment.Top;
@@ -182,7 +172,7 @@ public partial class MainWindow : Window
         var trailer = ui("Trailer", "equipment.trailers", current.TrailerUnitNumber);
         var crane = ui("Crane", "equipment.cranes", current.CraneUnitNumber);
         var forklift = ui("Forklift", "equipment.forklifts", current.ForkliftUnitNumber);
-        var message = new TextBlock { Foreground = BrushFromHex("#FBBF24"), FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
+        var message = new TextBlock { Foreground = Brush("#FBBF24"), FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
         form.Children.Add(message);
         var submit = Action(canSelfAssign ? "Save Equipment" : "Permission Required", "#1F7A8C");
         submit.IsEnabled = canSelfAssign;
@@ -196,7 +186,7 @@ public partial class MainWindow : Window
             try
             {
                 string? U(ComboBox b) => (string?)b.SelectedItem is { } value && value != "None" && System.Text.RegularExpressions.Regex.IsMatch(value, @"^[A-Za-z0-9-]{1,40}$") ? value.ToUpperInvariant() : null;
-                using var saveRequest = new HttpRequestMessage(HttpMethod.Post, $"{ApiBaseUrl}/api/equipment/self");
+                using var saveRequest = new HttpRequestMessage(HttpMethod.Post, $"{ApiRoot}/api/equipment/self");
                 saveRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
                 saveRequest.Content = JsonContent.Create(new { truckUnitNumber = U(truck), trailerUnitNumber = U(trailer), craneUnitNumber = U(crane), forkliftUnitNumber = U(forklift) });
                 using var saveResponse = await http.SendAsync(saveRequest);
@@ -215,7 +205,7 @@ public partial class MainWindow : Window
         };
         form.Children.Add(submit);
         card.Child = form;
-        this.root.Children.Add(card);
+        RootGrid.Children.Add(card);
     }
 
     private async void ShowAdminDutyAssignmentDialog(string targetId, string employee, TextBlock feedback, IReadOnlyList<AdminAttendanceAssignment> assignments)
@@ -225,7 +215,7 @@ public partial class MainWindow : Window
         HttpResponseMessage? optionsResponse = null;
         try
         {
-            optionsResponse = await http.GetAsync(new Uri($"{ApiBaseUrl}/api/admin/attendance/assignment-options"));
+            optionsResponse = await http.GetAsync(new Uri($"{ApiRoot}/api/admin/attendance/assignment-options"));
             var optionsJson = await optionsResponse.Content.ReadAsStringAsync();
             if (!optionsResponse.IsSuccessStatusCode) { MessageBox.Show(this, ReadError(optionsJson) ?? "Equipment loaded failed.", "Equipment", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             using var optionsDoc = JsonDocument.Parse(optionsJson);
@@ -233,7 +223,7 @@ public partial class MainWindow : Window
             var card = Card(); card.MaxWidth = 700; card.Width = Math.Min(RootGrid.ActualWidth - 60, 700); card.VerticalAlignment = VerticalAlignment.Center;
             var form = new StackPanel();
             form.Children.Add(Label("Assign equipment", 24, "#FFFFFF", true, 8, TextAlignment.Left));
-            form.Children.Add(new TextBlock { Text = "Current: " + (target.SourceSummary ?? "none"), Foreground = BrushFromHex("#8392A5"), FontSize = 13, Margin = new Thickness(0,0,0,12) });
+            form.Children.Add(new TextBlock { Text = "Current: " + (target.SourceSummary ?? "none"), Foreground = Brush("#8392A5"), FontSize = 13, Margin = new Thickness(0,0,0,12) });
             ComboBox Field(string title, string property, string? value) {
                 form.Children.Add(Label(title, 14, "#FFFFFF", true, 9, TextAlignment.Left));
                 var values = new List<string> { "None" };
@@ -256,7 +246,7 @@ public partial class MainWindow : Window
                 feedback.Text = $"Saving equipment for {employee}…";
                 try
                 {
-                    using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiBaseUrl}/api/equipment/assign/{Uri.EscapeDataString(targetId)}");
+                    using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiRoot}/api/equipment/assign/{Uri.EscapeDataString(targetId)}");
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
                     request.Content = JsonContent.Create(new { truckUnitNumber = U(truck), trailerUnitNumber = U(trailer), craneUnitNumber = U(crane), forkliftUnitNumber = U(forklift) });
                     using var response = await http.SendAsync(request);
@@ -274,7 +264,7 @@ public partial class MainWindow : Window
             actions.Children.Add(save);
             form.Children.Add(actions);
             card.Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = form };
-            root.Children.Add(card);
+            RootGrid.Children.Add(card);
         }
         finally { optionsResponse?.Dispose(); }
     }
@@ -289,7 +279,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                using var poll = new HttpRequestMessage(HttpMethod.Get, $"{ApiBaseUrl}/api/notifications/poll?limit=10");
+                using var poll = new HttpRequestMessage(HttpMethod.Get, $"{ApiRoot}/api/notifications/poll?limit=10");
                 poll.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
                 var response = await http.SendAsync(poll, token);
                 if (!response.IsSuccessStatusCode) continue;

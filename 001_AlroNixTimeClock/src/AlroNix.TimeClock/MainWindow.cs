@@ -313,6 +313,12 @@ public partial class MainWindow : Window
         }
     }
 
+    private sealed record UpdateMetadata(
+        string Platform, string Filename, string Version, long VersionCode, string Sha256, string Signature,
+        string SignatureAlgorithm, bool Required);
+
+    private record struct PunchHistoryRequest(int version, string? token);
+
     private sealed partial record AdminEmployeeOption(
         string EmployeeId, string DisplayName, string MainTitle, bool HasCredential);
 }

@@ -47,7 +47,7 @@ public partial class MainWindow
     async Task RefreshPunchStateAsync(bool preserveMessage=false)
     {
         if (string.IsNullOrWhiteSpace(sessionToken) || punchStatusText is null) return;
-        try { using HttpRequestMessage r=new(HttpMethod.Get,"https://api.punchclock.example/api/time/punches"); r.Headers.Authorization=new AuthenticationHeaderValue("Bearer",sessionToken); using var response=await http.SendAsync(r); string body=await response.Content.ReadAsStringAsync(); if(!response.IsSuccessStatusCode){punchStatusText.Text="PUNCH STATUS UNAVAILABLE";punchMessageText!.Text=ReadError(body)??"Sign in again to view punch status.";SetPunchButtons(false,null);return;} using JsonDocument json=JsonDocument.Parse(body); ApplyPunchState(json.RootElement); if(!preserveMessage && lunchConfirmAfterUtc is null) punchMessageText!.Text="Punch status is current."; }
+        try { using HttpRequestMessage r=new(HttpMethod.Get,ApiRoot + "/api/time/punches"); r.Headers.Authorization=new AuthenticationHeaderValue("Bearer",sessionToken); using var response=await http.SendAsync(r); string body=await response.Content.ReadAsStringAsync(); if(!response.IsSuccessStatusCode){punchStatusText.Text="PUNCH STATUS UNAVAILABLE";punchMessageText!.Text=ReadError(body)??"Sign in again to view punch status.";SetPunchButtons(false,null);return;} using JsonDocument json=JsonDocument.Parse(body); ApplyPunchState(json.RootElement); if(!preserveMessage && lunchConfirmAfterUtc is null) punchMessageText!.Text="Punch status is current."; }
         catch(Exception ex) when(ex is HttpRequestException or TaskCanceledException or JsonException){punchStatusText.Text="PUNCH STATUS UNAVAILABLE";punchMessageText!.Text="Could not load punch status. Check the server connection and retry.";SetPunchButtons(false,null);}
     }
 
@@ -58,7 +58,7 @@ public partial class MainWindow
         clockOutButton!.IsEnabled=false;
         try
         {
-            using HttpRequestMessage assignmentRequest = new(HttpMethod.Get, "https://api.punchclock.example/api/equipment/self");
+            using HttpRequestMessage assignmentRequest = new(HttpMethod.Get, ApiRoot + "/api/equipment/self");
             assignmentRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
             using HttpResponseMessage assignmentResponse = await http.SendAsync(assignmentRequest);
             if (!assignmentResponse.IsSuccessStatusCode)
@@ -125,6 +125,51 @@ public partial class MainWindow
         bool saving = false;
         submit.Click += async (_,_) => await SubmitFuelUsageAsync(window, notice, submit, truckField, craneField, submissionId);
         return window.ShowDialog();
+
+        TextBox FuelField(string label)
+        {
+            form.Children.Add(new TextBlock { Text = label.ToUpperInvariant() + " • GALLONS USED", FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Brush("#132B42"), Margin = new Thickness(0,8,0,3) });
+            TextBox field = new() { Tag = label, Height = 36, FontSize = 16, Padding = new Thickness(8,4,8,4) };
+            form.Children.Add(field);
+            return field;
+        }
+    }
+
+    async Task SubmitFuelUsageAsync(Window window, TextBlock notice, Button submit, TextBox? truckField, TextBox? craneField, string submissionId)
+    {
+        if (!TryParseGallons(truckField, out decimal? truckGallons) || !TryParseGallons(craneField, out decimal? craneGallons))
+        {
+            notice.Text = "Enter the gallons used as a number from 0 to 1000 with at most two decimals.";
+            return;
+        }
+        submit.IsEnabled = false;
+        notice.Text = "Sending fuel usage to the company server…";
+        try
+        {
+            using HttpRequestMessage request = new(HttpMethod.Post, $"{ApiRoot}/api/equipment/fuel-usage")
+            {
+                Content = JsonContent.Create(new { submissionId, truck = truckField?.Tag as string, truckGallons, crane = craneField?.Tag as string, craneGallons })
+            };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+            using HttpResponseMessage response = await http.SendAsync(request);
+            string body = await response.Content.ReadAsStringAsync();
+            if (response.IsSuccessStatusCode) { window.DialogResult = true; return; }
+            notice.Text = ReadError(body) ?? "The fuel usage was not accepted. Clock Out was not recorded.";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            notice.Text = "Could not reach the company server. Clock Out was not recorded.";
+        }
+        finally { submit.IsEnabled = true; }
+    }
+
+    void SetPunchButtons(bool enabled, string? status)
+    {
+        if (clockInButton is null) return;
+        clockInButton.IsEnabled = enabled && status == "OffClock";
+        clockOutButton.IsEnabled = enabled && status == "Working";
+        lunchOutButton.IsEnabled = enabled && status == "Working";
+        lunchInButton.IsEnabled = enabled && status == "OnLunch";
     }
 
     async Task PunchAsync(string action)
@@ -133,7 +178,7 @@ public partial class MainWindow
         punchBusy = true; SetPunchButtons(false,null); punchMessageText!.Text="Sending punch to the company server…";
         try
         {
-            using HttpRequestMessage request=new(HttpMethod.Post,$"https://api.punchclock.example/api/time/punches/{action}");
+            using HttpRequestMessage request=new(HttpMethod.Post,$"{ApiRoot}/api/time/punches/{action}");
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",sessionToken);
             using HttpResponseMessage response=await http.SendAsync(request); string body=await response.Content.ReadAsStringAsync();
             using JsonDocument json=JsonDocument.Parse(body);

@@ -63,6 +63,13 @@ public partial class MainWindow : Window
         pageFrame.BorderBrush = Brush("#557795");
         pageFrame.Background = new SolidColorBrush(Color.FromArgb(0xEE, 0x09, 0x1F, 0x36));
         pageGrid.Background = Brushes.Transparent;
+        if (serverBadge.Parent is Panel parent && parent != headerStatus)
+        {
+            parent.Children.Remove(serverBadge);
+            serverBadge.HorizontalAlignment = HorizontalAlignment.Right;
+            serverBadge.Margin = new Thickness(0, 8, 0, 0);
+            headerStatus.Children.Add(serverBadge);
+        }
     }
 
     // RenderSignIn builds the employee sign-in page inside the reused main XAML panel,
@@ -320,7 +327,7 @@ public partial class MainWindow : Window
         {
             var request = new { EmployeeId = id, Credential = credential };
             using HttpResponseMessage response = await http.PostAsJsonAsync(
-                "https://api.timeclock-portal.example/api/auth/login",
+                ApiRoot + "/api/auth/login",
                 request);
             string payload = await response.Content.ReadAsStringAsync();
             if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
@@ -383,7 +390,7 @@ public partial class MainWindow : Window
                 NewCredential = dialog.NewCredential
             };
             using HttpResponseMessage response = await http.PostAsJsonAsync(
-                "https://api.timeclock-portal.example/api/auth/first-login",
+                ApiRoot + "/api/auth/first-login",
                 request);
             string payload = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
@@ -427,8 +434,10 @@ public partial class MainWindow : Window
         pageHistory.Clear();
         currentPage = "Home";
         RenderPage();
-        _ = RefreshPunchStateAsync(chime: false);
+        _ = RefreshPunchStateAsync(preserveMessage: false);
         _ = CheckOutOfServiceAlertsAsync();
+        isAuthenticated = true;
+        MonitorApprovedMessages();
     }
 
     // SetBusy method: guards the form while a server request is pending.
@@ -478,4 +487,15 @@ public partial class MainWindow : Window
         ((ContentControl)backButton).Content = (object)(((currentPage == "Home") ? "←  SIGN OUT" : "←  PREVIOUS MENU"));
         ((FrameworkElement)backButton).ToolTip = (object)(((currentPage == "Home") ? "Return to employee sign in" : "Return to the menu you came from"));
     }
+
+    private string? employeeId;
+    private string displayName = "";
+    private string mainTitle = "";
+    private bool isAuthenticated;
+
+    // A PIN of 1 to 6 digits, or a password of up to 16 characters.
+    private static bool ValidCredential(string credential) =>
+        credential.Length is > 0 and <= 16 && (!credential.All(char.IsDigit) || credential.Length <= 6);
+
+    private sealed record LoginResponse(string SessionToken, string? EmployeeId, string? DisplayName, string? MainTitle);
 }

@@ -20,7 +20,7 @@ public partial class MainWindow
         if(string.IsNullOrWhiteSpace(sessionToken))return;
         try
         {
-            using var request=new HttpRequestMessage(HttpMethod.Get,"https://api.kiosk.example/api/messages");
+            using var request=new HttpRequestMessage(HttpMethod.Get,ApiRoot + "/api/messages");
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",sessionToken);
             using var response=await http.SendAsync(request);
             var server=await response.Content.ReadAsStringAsync();
@@ -60,7 +60,7 @@ public partial class MainWindow
         var requestToken=sessionToken;
         try
         {
-            using(var permissionRequest=new HttpRequestMessage(HttpMethod.Get,"https://api.kiosk.example/api/receivables/permissions"))
+            using(var permissionRequest=new HttpRequestMessage(HttpMethod.Get,ApiRoot + "/api/receivables/permissions"))
             {
                 permissionRequest.Headers.Authorization=new AuthenticationHeaderValue("Bearer",requestToken);
                 using var permissionResponse=await http.SendAsync(permissionRequest);
@@ -76,7 +76,7 @@ public partial class MainWindow
                 status.Text="Submitted receiving records are sent to Dispatch/Office/Administration. Employees can submit a new record but cannot reopen submitted records.";
                 return;
             }
-            using var request=new HttpRequestMessage(HttpMethod.Get,"https://api.kiosk.example/api/receivables");
+            using var request=new HttpRequestMessage(HttpMethod.Get,ApiRoot + "/api/receivables");
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",requestToken);
             using var response=await http.SendAsync(request);
             if(!response.IsSuccessStatusCode)
@@ -110,7 +110,7 @@ public partial class MainWindow
         sent.Children.Add(Label("Loading sent messages...",14,"#DCE8F0",false,3));
         try
         {
-            using var request=new HttpRequestMessage(HttpMethod.Get,"https://api.kiosk.example/api/messages/sent");
+            using var request=new HttpRequestMessage(HttpMethod.Get,ApiRoot + "/api/messages/sent");
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
             using var response=await http.SendAsync(request);
             var server=await response.Content.ReadAsStringAsync();

@@ -22,17 +22,7 @@ public partial class MainWindow : Window
 {
     private AdminDirectoryEmployee? adminEditingEmployee;
     private bool checkingOutOfServiceAlerts;
-    private const string ApiRoot = "https://api.timeclock.example";
-    private Grid pageGrid = default!;
-    private Border pageFrame = default!;
-    private UIElement heroPanel = default!;
-    private Border footerPanel = default!;
-    private Border serverBadge = default!;
-    private TextBlock serverStatus = default!;
-    private TextBlock dateText = default!;
-    private TextBlock timeText = default!;
-    private StackPanel footerNav = default!;
-    private Button backButton = default!;
+    private static readonly string ApiRoot = Environment.GetEnvironmentVariable("ALRONIX_API_ROOT") ?? "https://api.timeclock.example";
     private TextBox employeeIdBox = default!;
     private PasswordBox credentialBox = default!;
     private Button signInButton = default!;
@@ -61,7 +51,6 @@ public partial class MainWindow : Window
     private DateTimeOffset? lunchConfirmAfterUtc;
     private bool busy;
     private string? sessionToken;
-    private Button administrationButton = default!;
     private Button messageActionButton = default!;
     private WrapPanel dutyWorkspaceButtons = default!;
     private bool hasAdminPrivileges;
@@ -90,7 +79,6 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
 -----END PUBLIC KEY-----
 """;
     private bool updateCheckStarted;
-    internal Grid RootGrid = default!;
 
     private void RenderCompactAdministration(Panel host)
     {
@@ -349,6 +337,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             JsonElement sources = context.RootElement;
             form.Children.Clear();
             form.Children.Add(Label($"EQUIPMENT FOR: {employee}", 18, "#B9E9E0", true, 9));
+            ComboBox AssignmentPicker(JsonElement units, string caption, string key, string? current) => EquipmentSelector(form, units, caption, key, current);
             var truck = AssignmentPicker(sources, "TRUCK", "trucks", ReadString(selection, "truck"));
             var trailer = AssignmentPicker(sources, "TRAILER", "trailers", ReadString(selection, "trailer"));
             var crane = AssignmentPicker(sources, "CRANE", "cranes", ReadString(selection, "crane"));

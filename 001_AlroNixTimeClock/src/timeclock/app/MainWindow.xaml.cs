@@ -180,4 +180,29 @@ public partial class MainWindow : Window
         dialog.Content=host;
         dialog.ShowDialog();
     }
+
+    // Shows one message for each unit out of service that this sign-in has not been told about yet.
+    private async Task CheckOutOfServiceAlertsAsync()
+    {
+        if(checkingOutOfServiceAlerts||string.IsNullOrWhiteSpace(sessionToken))return;
+        checkingOutOfServiceAlerts=true;
+        try
+        {
+            using var request=new HttpRequestMessage(HttpMethod.Get,$"{ApiRoot}/api/equipment/service-status");
+            request.Headers.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",sessionToken);
+            using var response=await http.SendAsync(request);
+            if(!response.IsSuccessStatusCode)return;
+            var records=System.Text.Json.JsonSerializer.Deserialize<List<ShopStatusRecord>>(await response.Content.ReadAsStringAsync(),JsonOptions)??[];
+            foreach(var r in records.Where(r=>r.Status=="OutOfService"&&notifiedOutOfService.Add(r.EquipmentName)))
+                MessageBox.Show(this,$"{r.EquipmentName} is OUT OF SERVICE.\n\nReason: {r.Reason ?? "No notes"}\nReported by: {r.UpdatedByName ?? "Not available"} ({r.UpdatedByRole ?? "role not available"})","Equipment out of service",MessageBoxButton.OK,MessageBoxImage.Warning);
+        }
+        catch(Exception ex) when(ex is HttpRequestException or System.Text.Json.JsonException or TaskCanceledException){}
+        finally{checkingOutOfServiceAlerts=false;}
+    }
+
+    private List<ShopStatusRecord> shopStatusRecords = new();
+    private readonly HashSet<string> notifiedOutOfService = new();
+
+    private sealed record ShopStatusRecord(string EquipmentName, string Category, string Status, string? Reason,
+        string? UpdatedByName, string? UpdatedByRole, DateTimeOffset? UpdatedAtUtc);
 }

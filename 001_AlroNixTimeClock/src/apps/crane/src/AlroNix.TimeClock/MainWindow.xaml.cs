@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(token)) return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.timeclock.example/api/time/duty-statuses");
+            using var request = new HttpRequestMessage(HttpMethod.Get, ApiRoot + "/api/time/duty-statuses");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var response = await http.SendAsync(request);
             if (!response.IsSuccessStatusCode) return;
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
     {
         static string Normalize(string value) => value.Trim().Replace('_', ' ').Replace('-', ' ').ToLowerInvariant();
         if (string.IsNullOrWhiteSpace(sessionToken)) return;
-        var roles = statuses.Append(mainTitle).Select(Normalize).ToList();
+        roles = statuses.Append(mainTitle).Select(Normalize).ToList();
         hasAdminPrivileges = roles.Any(role => role is "admin" or "administration" or "administrator" or "root administrator" or "owner");
         if (administrationButton is not null)
         {
@@ -79,13 +79,10 @@ public partial class MainWindow : Window
         if (dutyWorkspaceButtons is null || (currentPage != "DutyTransfer" && currentPage != "Home")) return;
 
         dutyWorkspaceButtons.Children.Clear();
-        AddRole("Operators", "#0875C2", "operator", "operators", "crane operator");
-        AddRole("Riggers", "#D96A0D", "rigger", "riggers", "rigging");
-        AddRole("Dispatch", "#07834D", "dispatch", "dispatcher");
-        AddRole("Shop", "#B32628", "shop", "mechanic", "shop mechanic");
-        void AddRole(string title, string color, params string[] requirements)
-        {
-        }
+        AddAdminDutyButton("Operators", "#0875C2", "operator", "operators", "crane operator");
+        AddAdminDutyButton("Riggers", "#D96A0D", "rigger", "riggers", "rigging");
+        AddAdminDutyButton("Dispatch", "#07834D", "dispatch", "dispatcher");
+        AddAdminDutyButton("Shop", "#B32628", "shop", "mechanic", "shop mechanic");
     }
 
     async Task LoadDutyStatusesAsync() {
@@ -94,7 +91,7 @@ public partial class MainWindow : Window
         host.Children.Clear();
         dutyChoiceButtons.Clear();
         try {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.timeclock.example/api/time/duty-statuses");
+            using var request = new HttpRequestMessage(HttpMethod.Get, ApiRoot + "/api/time/duty-statuses");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var response = await http.SendAsync(request);
             var body = await response.Content.ReadAsStringAsync();
@@ -133,7 +130,7 @@ public partial class MainWindow : Window
         UpdateDutyTransferButton();
         dutyTransferMessage!.Text = "Recording your duty transfer…";
         try {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.timeclock.example/api/time/duty-transfer") {
+            using var request = new HttpRequestMessage(HttpMethod.Post, ApiRoot + "/api/time/duty-transfer") {
                 Content = JsonContent.Create(new { dutyStatus })
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token!);
@@ -188,7 +185,7 @@ public partial class MainWindow : Window
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.timeclock.example/api/equipment/self");
+            using var request = new HttpRequestMessage(HttpMethod.Get, ApiRoot + "/api/equipment/self");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
             using var response = await http.SendAsync(request);
             var payload = await response.Content.ReadAsStringAsync();
@@ -205,6 +202,7 @@ public partial class MainWindow : Window
             var assignment = TryGetProperty(root, "assignment", out var current)
                 ? current
                 : default;
+            ComboBox AddSelector(StackPanel host, string label, string key, string? selected) => EquipmentSelector(host, root, label, key, selected);
             form.Children.Clear();
             message.Text = canSelfAssign
                 ? "Choose any equipment you will use, then select Submit Assignment."
@@ -235,7 +233,7 @@ public partial class MainWindow : Window
                 message.Text = "Saving assigned equipment…";
                 try
                 {
-                    using var post = new HttpRequestMessage(HttpMethod.Post, "https://api.timeclock.example/api/equipment/self")
+                    using var post = new HttpRequestMessage(HttpMethod.Post, ApiRoot + "/api/equipment/self")
                     {
                         Content = JsonContent.Create(new
                         {
@@ -266,6 +264,18 @@ public partial class MainWindow : Window
         }
     }
 
+    // A caption and a ComboBox of the unit list `key` of an /api/equipment/self answer; the empty first choice is null.
+    ComboBox EquipmentSelector(Panel form, JsonElement source, string caption, string key, string? current)
+    {
+        form.Children.Add(Label(caption.ToUpperInvariant(), 14, "#FFFFFF", true, 10));
+        var units = new List<string?> { null };
+        if (TryGetProperty(source, key, out var list) && list.ValueKind == JsonValueKind.Array)
+            units.AddRange(list.EnumerateArray().Select(unit => unit.ValueKind == JsonValueKind.String ? unit.GetString() : null).Where(unit => !string.IsNullOrWhiteSpace(unit)));
+        var box = new ComboBox { ItemsSource = units, SelectedItem = units.Contains(current) ? current : null, Height = 42, FontSize = 16, Margin = new Thickness(0, 4, 0, 4) };
+        form.Children.Add(box);
+        return box;
+    }
+
     async Task RefreshEquipmentAssignmentAsync()
     {
         if (equipmentAssignmentText is null || string.IsNullOrWhiteSpace(sessionToken))
@@ -275,7 +285,7 @@ public partial class MainWindow : Window
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.timeclock.example/api/equipment/self");
+            using var request = new HttpRequestMessage(HttpMethod.Get, ApiRoot + "/api/equipment/self");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
             using var response = await http.SendAsync(request);
             if (!response.IsSuccessStatusCode)
@@ -452,4 +462,7 @@ public partial class MainWindow : Window
         _ = LoadMessagesAsync(inbox, status);
         _ = LoadSentMessagesAsync(sent);
     }
+
+    private readonly List<Button> dutyChoiceButtons = new();
+    private List<string> roles = new();
 }

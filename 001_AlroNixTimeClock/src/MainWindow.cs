@@ -71,10 +71,11 @@ public partial class MainWindow : Window
         var editing=adminEditingEmployee!=null;var target=adminEditingEmployee;
         AddScreenHeading(host,editing?"ADMINISTRATION • EDIT EMPLOYEE":"ADMINISTRATION • ADD EMPLOYEE","Edit the company employee record and assign multiple roles / duties.",true);
         var message=Label(editing?"Employee ID is fixed for an existing record; changing IDs requires a separate migration.":"Enter a new employee ID and name, then choose roles and duties.",14,"#DCE8F0",false,8,TextAlignment.Left);message.TextWrapping=TextWrapping.Wrap;host.Children.Add(message);
+        TextBox ph(string caption,string value,bool enabled){host.Children.Add(Label(caption,14,"#FFFFFF",true,10,TextAlignment.Left,new Thickness(8,12,8,3)));var box=new TextBox{Text=value,IsEnabled=enabled,Height=42,FontSize=17,Margin=new Thickness(8,0,8,8),Padding=new Thickness(10,7,10,4)};host.Children.Add(box);return box;}
         var id=ph("EMPLOYEE ID",target?.EmployeeId??"",!editing);var name=ph("EMPLOYEE NAME",target?.DisplayName??"",true);var title=ph("JOB TITLE (OPTIONAL)",target?.MainTitle??"",true);
         host.Children.Add(Label("ROLES / DUTIES (SELECT ALL THAT APPLY)",15,"#FFFFFF",true,16,TextAlignment.Left));
         var currentDuties=new HashSet<string>(target?.DutyStatuses??Array.Empty<string>(),StringComparer.OrdinalIgnoreCase);
-        var options=new[]{"Driver","Rigger","Rigging","Operator","Crane Operator","Shop","Dispatch","Sales","Admin","Administration","Owner","Rig","Accountant"};
+        var options=AdminEditableRoles();
         var roles=new WrapPanel{Margin=new Thickness(8,8,8,14)};var roleBoxes=new List<CheckBox>();
         foreach(string role in options.Concat(currentDuties).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x=>x))
         {
@@ -110,7 +111,7 @@ public partial class MainWindow : Window
                     };
                     using var resp=await http.SendAsync(req);string body=await resp.Content.ReadAsStringAsync();
                     if(!resp.IsSuccessStatusCode){ await op.FailAsync(ReadError(body)??"The employee could not be saved."); return; }
-                    adminEditingEmployee=null;if(currentPage=="Admin Employees")EmployeeSetup();
+                    adminEditingEmployee=null;if(currentPage=="Admin Employee Editor")EmployeeSetup();
                 }catch when(op.Cancelled){}catch(Exception ex) when(ex is HttpRequestException or TaskCanceledException){await op.FailAsync("Could not save the employee.");}
             }finally{if(save!=null)save.IsEnabled=true;}
         });

@@ -277,6 +277,8 @@ public partial class MainWindow : Window
         var token = notificationPollCts.Token;
         while (isAuthenticated && !token.IsCancellationRequested)
         {
+            try { await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3), token); }
+            catch (TaskCanceledException) { break; }
             try
             {
                 using var poll = new HttpRequestMessage(HttpMethod.Get, $"{ApiRoot}/api/notifications/poll?limit=10");
@@ -303,8 +305,7 @@ public partial class MainWindow : Window
                 }
             }
             catch (Exception exception) when (!token.IsCancellationRequested && exception is HttpRequestException or TaskCanceledException or JsonException) { }
-            try { await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3), token); }
-            catch (TaskCanceledException) { break; }
+            catch (OperationCanceledException) { break; }
         }
     }
 }

@@ -240,15 +240,145 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
         host.Children.Add(audits);
         recordPicker.SelectionChanged += (_, _) =>
         {
-            if (recordPicker.SelectedItem is AdminPunchRecord record)
+            if (recordPicker.SelectedItem is AdminPunchItem record)
             {
-                corrected.Text = record.Timestamp.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+                corrected.Text = record.AtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
             }
         };
         employeePicker.SelectionChanged += (_, _) => _ = RefreshAuditsAsync();
         refresh.Click += async (_, _) => await LoadYearPunchesAsync();
         save.Click += async (_, _) => await SavePunchCorrectionAsync();
         _ = LoadAdminDirectoryAsync();
+
+        async Task LoadAdminDirectoryAsync()
+        {
+            try
+            {
+                List<AdminDirectoryEmployee> employees = await FetchAdminDirectoryAsync();
+                if (currentPage != "Admin Time Records") return;
+                employeePicker.ItemsSource = employees;
+                if (employees.Count > 0) employeePicker.SelectedIndex = 0;
+                message.Text = employees.Count > 0 ? "Select an employee and date, then choose View Time Records." : "No employee records were returned.";
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+            {
+                if (currentPage == "Admin Time Records")
+                    message.Text = ex is InvalidOperationException ? ex.Message : "Could not load the employee directory. Check the server connection.";
+            }
+        }
+
+        async Task LoadYearPunchesAsync()
+        {
+            if (employeePicker.SelectedItem is not AdminDirectoryEmployee employee || datePicker.SelectedDate is not DateTime day)
+            {
+                message.Text = "Select an employee and a date.";
+                return;
+            }
+            message.Text = $"Loading time records for {employee.DisplayName}...";
+            try
+            {
+                using HttpRequestMessage request = new(HttpMethod.Get,
+                    $"{ApiRoot}/api/admin/time-records/{Uri.EscapeDataString(employee.EmployeeId)}?year={day:yyyy}");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+                using HttpResponseMessage response = await http.SendAsync(request);
+                string payload = await response.Content.ReadAsStringAsync();
+                if (currentPage != "Admin Time Records" || !ReferenceEquals(employeePicker.SelectedItem, employee)) return;
+                if (!response.IsSuccessStatusCode)
+                {
+                    message.Text = ReadError(payload) ?? "Time records could not be loaded.";
+                    return;
+                }
+                using JsonDocument json = JsonDocument.Parse(payload);
+                AdminPunchItem[] punches = json.RootElement.EnumerateArray()
+                    .Select(x => new AdminPunchItem(long.TryParse(ReadAdminValue(x, "id"), out long id) ? id : 0, ReadString(x, "action") ?? "",
+                        DateTimeOffset.TryParse(ReadString(x, "atUtc"), out DateTimeOffset at) ? at : default))
+                    .Where(x => x.Id > 0 && x.AtUtc != default && x.AtUtc.ToLocalTime().Date == day.Date).ToArray();
+                recordPicker.ItemsSource = punches;
+                message.Text = punches.Length == 0
+                    ? $"No punches for {employee.DisplayName} on {day:ddd MMM d, yyyy}."
+                    : $"{punches.Length} punch(es) for {employee.DisplayName} on {day:ddd MMM d, yyyy}. Select one to correct.";
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+            {
+                message.Text = "Could not load time records. Check the server connection.";
+            }
+        }
+
+        async Task SavePunchCorrectionAsync()
+        {
+            if (recordPicker.SelectedItem is not AdminPunchItem punch)
+            {
+                message.Text = "Select a punch to correct.";
+                return;
+            }
+            if (!DateTime.TryParseExact(corrected.Text.Trim(), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.None, out DateTime local))
+            {
+                message.Text = "Enter the corrected local date and time as yyyy-MM-dd HH:mm:ss.";
+                return;
+            }
+            if (string.IsNullOrWhiteSpace(reason.Text))
+            {
+                message.Text = "Enter a reason for the correction.";
+                return;
+            }
+            save.IsEnabled = false;
+            try
+            {
+                using HttpRequestMessage request = new(HttpMethod.Put, $"{ApiRoot}/api/admin/time-records/{punch.Id}");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+                request.Content = JsonContent.Create(new { atUtc = local.ToUniversalTime(), reason = reason.Text.Trim() });
+                using HttpResponseMessage response = await http.SendAsync(request);
+                string payload = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode)
+                {
+                    message.Text = ReadError(payload) ?? "The correction was not saved.";
+                    return;
+                }
+                reason.Text = "";
+                await LoadYearPunchesAsync();
+                await RefreshAuditsAsync();
+                message.Text = $"Punch #{punch.Id} corrected to {local:yyyy-MM-dd HH:mm:ss}. The change is recorded in the audit log.";
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+            {
+                message.Text = "Could not save the time correction. Check the server connection.";
+            }
+            finally { save.IsEnabled = true; }
+        }
+
+        async Task RefreshAuditsAsync()
+        {
+            if (employeePicker.SelectedItem is not AdminDirectoryEmployee employee) return;
+            audits.Text = "Loading correction history...";
+            try
+            {
+                using HttpRequestMessage request = new(HttpMethod.Get,
+                    $"{ApiRoot}/api/admin/time-records/{Uri.EscapeDataString(employee.EmployeeId)}/audits");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
+                using HttpResponseMessage response = await http.SendAsync(request);
+                string payload = await response.Content.ReadAsStringAsync();
+                if (currentPage != "Admin Time Records" || !ReferenceEquals(employeePicker.SelectedItem, employee)) return;
+                if (!response.IsSuccessStatusCode)
+                {
+                    audits.Text = "";
+                    message.Text = ReadError(payload) ?? "The correction history could not be loaded.";
+                    return;
+                }
+                static string When(JsonElement x, string name) =>
+                    DateTimeOffset.TryParse(ReadString(x, name), out DateTimeOffset at) ? at.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") : "—";
+                using JsonDocument json = JsonDocument.Parse(payload);
+                string[] lines = json.RootElement.EnumerateArray().Select(x =>
+                    $"{When(x, "correctedAtUtc")} • {ReadAdminValue(x, "correctedBy")}: {ReadString(x, "action")} punch #{ReadAdminValue(x, "punchId")} " +
+                    $"{When(x, "oldAtUtc")} → {When(x, "newAtUtc")} — {ReadString(x, "reason")}").ToArray();
+                audits.Text = lines.Length == 0 ? "No corrections recorded for this employee." : string.Join("\n", lines);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+            {
+                audits.Text = "";
+                message.Text = "Could not load the correction history. Check the server connection.";
+            }
+        }
     }
     private void RenderDispatchEquipment(Panel host)
     {

@@ -136,9 +136,6 @@ api.MapPost("/time/duty-transfer", (HttpContext c, DutyBody b) =>
     var e = Me(c);
     var title = Approved(e).FirstOrDefault(d => Store.Norm(d) == Store.Norm(b.DutyStatus ?? ""));
     if (title is null) return Err(403, $"\"{b.DutyStatus}\" is not a duty title approved for you. Please see Administration.");
-    if (db.Status(e) != "Working") return Refuse(e, db.Status(e) == "OffClock" ? "Clock in before transferring your duty." : "Tap Lunch In before transferring your duty.");
-    if (e.LunchPendingAtUtc is not null) return Refuse(e, "Confirm or cancel your Lunch Out before transferring your duty.");
-    if (title == e.CurrentDuty) return Refuse(e, $"You are already working as {title}.");
     e.CurrentDuty = title;
     db.AddPunch(e, "DutyTransfer", DateTime.UtcNow);
     return Results.Ok(db.State(e));

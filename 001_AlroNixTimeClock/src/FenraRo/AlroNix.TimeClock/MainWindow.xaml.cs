@@ -277,18 +277,9 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             message.Text = $"Loading time records for {employee.DisplayName}...";
             try
             {
-                using HttpRequestMessage request = new(HttpMethod.Get,
+                using JsonDocument json = await AuthorizedJsonAsync(
                     $"{ApiRoot}/api/admin/time-records/{Uri.EscapeDataString(employee.EmployeeId)}?year={day:yyyy}");
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
-                using HttpResponseMessage response = await http.SendAsync(request);
-                string payload = await response.Content.ReadAsStringAsync();
                 if (currentPage != "Admin Time Records" || !ReferenceEquals(employeePicker.SelectedItem, employee)) return;
-                if (!response.IsSuccessStatusCode)
-                {
-                    message.Text = ReadError(payload) ?? "Time records could not be loaded.";
-                    return;
-                }
-                using JsonDocument json = JsonDocument.Parse(payload);
                 AdminPunchItem[] punches = json.RootElement.EnumerateArray()
                     .Select(x => new AdminPunchItem(long.TryParse(ReadAdminValue(x, "id"), out long id) ? id : 0, ReadString(x, "action") ?? "",
                         DateTimeOffset.TryParse(ReadString(x, "atUtc"), out DateTimeOffset at) ? at : default))
@@ -300,7 +291,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
             {
-                message.Text = "Could not load time records. Check the server connection.";
+                message.Text = ex is HttpRequestException { StatusCode: not null } ? ex.Message : "Could not load time records. Check the server connection.";
             }
         }
 
@@ -353,21 +344,11 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             audits.Text = "Loading correction history...";
             try
             {
-                using HttpRequestMessage request = new(HttpMethod.Get,
+                using JsonDocument json = await AuthorizedJsonAsync(
                     $"{ApiRoot}/api/admin/time-records/{Uri.EscapeDataString(employee.EmployeeId)}/audits");
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
-                using HttpResponseMessage response = await http.SendAsync(request);
-                string payload = await response.Content.ReadAsStringAsync();
                 if (currentPage != "Admin Time Records" || !ReferenceEquals(employeePicker.SelectedItem, employee)) return;
-                if (!response.IsSuccessStatusCode)
-                {
-                    audits.Text = "";
-                    message.Text = ReadError(payload) ?? "The correction history could not be loaded.";
-                    return;
-                }
                 static string When(JsonElement x, string name) =>
                     DateTimeOffset.TryParse(ReadString(x, name), out DateTimeOffset at) ? at.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") : "—";
-                using JsonDocument json = JsonDocument.Parse(payload);
                 string[] lines = json.RootElement.EnumerateArray().Select(x =>
                     $"{When(x, "correctedAtUtc")} • {ReadAdminValue(x, "correctedBy")}: {ReadString(x, "action")} punch #{ReadAdminValue(x, "punchId")} " +
                     $"{When(x, "oldAtUtc")} → {When(x, "newAtUtc")} — {ReadString(x, "reason")}").ToArray();
@@ -376,7 +357,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
             {
                 audits.Text = "";
-                message.Text = "Could not load the correction history. Check the server connection.";
+                message.Text = ex is HttpRequestException { StatusCode: not null } ? ex.Message : "Could not load the correction history. Check the server connection.";
             }
         }
     }

@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using System.Resources;
 using Xunit;
 
 public class SetupTests : IDisposable
@@ -42,6 +45,23 @@ public class SetupTests : IDisposable
         var (code, output) = RunSetup("/quiet", "/skip-shortcuts", "/target", Target);
         Assert.True(code == 0, output);
         AssertInstalled();
+    }
+
+    [Fact]
+    public void InstalledClientHoldsTheWindowWhereAppStartupUriLooks()
+    {
+        var (code, output) = RunSetup("/quiet", "/skip-shortcuts", "/target", Target);
+        Assert.True(code == 0, output);
+        // Reads only the client's embedded resources (the x64 client does not load here).
+        using var client = new PEReader(File.OpenRead(Path.Combine(Target, "AlroNix.TimeClock.dll")));
+        var metadata = client.GetMetadataReader();
+        var resource = metadata.ManifestResources.Select(metadata.GetManifestResource).Single(r => metadata.GetString(r.Name) == "AlroNix.TimeClock.g.resources");
+        var blob = client.GetSectionData(client.PEHeaders.CorHeader!.ResourcesDirectory.RelativeVirtualAddress).GetReader();
+        blob.Offset = (int)resource.Offset;
+        using var reader = new ResourceReader(new MemoryStream(blob.ReadBytes(blob.ReadInt32())));
+        var names = reader.Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).ToList();
+        // App.xaml's StartupUri="MainWindow.xaml" resolves against the application root.
+        Assert.Contains("mainwindow.baml", names);
     }
 
     [Fact]

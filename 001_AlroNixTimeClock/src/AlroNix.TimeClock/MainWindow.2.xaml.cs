@@ -26,10 +26,8 @@ public partial class MainWindow : Window
             if (!response.IsSuccessStatusCode) return;
             using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             int unreadCount = int.TryParse(ReadAdminValue(json.RootElement, "unreadCount"), out int parsed) ? parsed : 0;
-            if (messageActionButton is not null)
-                messageActionButton.Content = unreadCount > 0
-                    ? $"✉\nMESSAGE • {unreadCount} UNREAD\nSend or read messages"
-                    : "✉\nMESSAGE\nSend or read messages";
+            if (messageActionButton is { Content: Border { Child: StackPanel card } } && card.Children[1] is TextBlock title)
+                title.Text = unreadCount > 0 ? $"MESSAGE • {unreadCount} UNREAD" : "MESSAGE";
             if (showAlert && unreadCount > 0 && currentPage == "Home")
             {
                 var open = MessageBox.Show(this,
@@ -410,8 +408,7 @@ public partial class MainWindow : Window
             using var response = await http.SendAsync(request);
             if (response.IsSuccessStatusCode)
             {
-                if (employeeDocumentEmployeePicker?.SelectedValue is string selectedEmployeeId)
-                    await LoadEmployeeCredentialDocumentsAsync(selectedEmployeeId);
+                await LoadEmployeeCredentialDocumentsAsync(employeeDocumentEmployeePicker?.SelectedValue as string ?? employeeId!);
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)

@@ -42,6 +42,7 @@ public partial class MainWindow
         Grid pendingGrid=new(); pendingGrid.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)}); pendingGrid.ColumnDefinitions.Add(new(){Width=GridLength.Auto}); pendingGrid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});
         TextBlock pendingText=Label("Lunch Out was tapped. Wait three minutes, then confirm or cancel.",13,"#FFF2D5",true); pendingText.TextWrapping=TextWrapping.Wrap; pendingGrid.Children.Add(pendingText);
         confirmLunchOutButton=NavButton("CONFIRM LUNCH OUT","#0D9A58",190,() => _=PunchAsync("ConfirmLunchOut")); cancelLunchOutButton=NavButton("CANCEL","#526779",110,() => _=PunchAsync("CancelLunchOut")); Grid.SetColumn(confirmLunchOutButton,1); Grid.SetColumn(cancelLunchOutButton,2); pendingGrid.Children.Add(confirmLunchOutButton); pendingGrid.Children.Add(cancelLunchOutButton); pendingLunchPanel.Child=pendingGrid; host.Children.Add(pendingLunchPanel);
+        _ = RefreshPunchStateAsync();
     }
 
     async Task RefreshPunchStateAsync(bool preserveMessage=false)

@@ -459,7 +459,7 @@ docs.MapGet("/employees/{employeeId}", (HttpContext c, string employeeId) =>
         {
             id = d.Id, credentialType = d.Type, employeeId = e.Id, employeeName = e.Name, monthsBefore = 3,
         }),
-        files = Array.Empty<object>(), // the stand-in has no files from before credential documents
+        files = e.Files,
     });
 });
 

@@ -14,7 +14,11 @@ sealed class Employee
     public DateTime? LunchPendingAtUtc;
     public Units Equipment = new();
     public List<Document> Documents = [];
+    public List<EarlierFile> Files = [];
 }
+
+// A file from before credential documents: listed only, from seed.json.
+sealed record EarlierFile(string FileName, DateTime UploadedAtUtc);
 
 record Units(string? Truck = null, string? Trailer = null, string? Crane = null, string? Forklift = null);
 
@@ -74,7 +78,8 @@ sealed class ServiceStatus
 
 sealed record Fuel(string SubmissionId, Employee Employee, string? Truck, decimal? TruckGallons, string? Crane, decimal? CraneGallons, DateTime AtUtc);
 
-// One shift: the punches from a Clock In to its Clock Out (or a lone punch outside any shift).
+// One shift: the punches from a Clock In to its Clock Out (or a lone punch outside any shift; a lone Duty
+// Transfer needs no pair and is complete with no worked time).
 sealed class Shift
 {
     public DateOnly Date;
@@ -114,6 +119,7 @@ sealed class Store
             {
                 Id = e.EmployeeId, Name = e.DisplayName, MainTitle = e.MainTitle, Duties = [.. e.DutyStatuses],
                 IsActive = e.IsActive, Credential = e.Credential, CurrentDuty = e.DutyStatuses.FirstOrDefault() ?? e.MainTitle,
+                Files = [.. e.Files ?? []],
             };
         }
         foreach (var category in Categories)
@@ -126,7 +132,7 @@ sealed class Store
     }
 
     sealed record Seed(List<SeedEmployee> Employees, Dictionary<string, List<string>> Units, Dictionary<string, string[]> CredentialTypes);
-    sealed record SeedEmployee(string EmployeeId, string DisplayName, string MainTitle, string[] DutyStatuses, string Credential, bool IsActive);
+    sealed record SeedEmployee(string EmployeeId, string DisplayName, string MainTitle, string[] DutyStatuses, string Credential, bool IsActive, EarlierFile[]? Files);
 
     // Roles: duty statuses plus main title, trimmed, '_' and '-' made spaces, lower-cased.
     public static string Norm(string value) => value.Trim().Replace('_', ' ').Replace('-', ' ').ToLowerInvariant();
@@ -217,7 +223,7 @@ sealed class Store
             }
             else if (open is null)
             {
-                shifts.Add(new Shift { Date = AzDate(p.AtUtc), Punches = [p] });
+                shifts.Add(new Shift { Date = AzDate(p.AtUtc), Punches = [p], Complete = p.Action == "DutyTransfer" });
             }
             else
             {

@@ -59,9 +59,8 @@ public class SetupTests : IDisposable
         var blob = client.GetSectionData(client.PEHeaders.CorHeader!.ResourcesDirectory.RelativeVirtualAddress).GetReader();
         blob.Offset = (int)resource.Offset;
         using var reader = new ResourceReader(new MemoryStream(blob.ReadBytes(blob.ReadInt32())));
-        var names = reader.Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).ToList();
         // App.xaml's StartupUri="MainWindow.xaml" resolves against the application root.
-        Assert.Contains("mainwindow.baml", names);
+        Assert.Contains("mainwindow.baml", reader.Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key));
     }
 
     [Fact]

@@ -434,7 +434,6 @@ public partial class MainWindow : Window
         pageHistory.Clear();
         currentPage = "Home";
         RenderPage();
-        _ = RefreshPunchStateAsync(preserveMessage: false);
         _ = CheckOutOfServiceAlertsAsync();
         isAuthenticated = true;
         MonitorApprovedMessages();

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         {
             if (weekly)
             {
-                using var weeklyRequest = new HttpRequestMessage(HttpMethod.Get, $"{ApiRoot}/api/time/pay-week?weekStart={monday:yyyy-MM-dd}");
+                using var weeklyRequest = new HttpRequestMessage(HttpMethod.Get, $"{ApiRoot}/api/time/pay-week?weekStart={monday.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)}");
                 weeklyRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using var weeklyResponse = await http.SendAsync(weeklyRequest);
                 weeklyResponse.EnsureSuccessStatusCode();
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             var entries = punchesJson.RootElement.EnumerateArray().ToArray();
             var dailyTotals = totalsJson.RootElement.EnumerateArray().ToDictionary(x => ReadString(x, "date") ?? "");
             message.Text = $"{entries.Length} punches • Times displayed in Arizona time (UTC−7).";
-            if (!weekly && dailyTotals.TryGetValue(start.ToString("yyyy-MM-dd"), out var daily))
+            if (!weekly && dailyTotals.TryGetValue(start.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), out var daily))
                 total.Text = PunchDailyTotalText(daily).Replace(Environment.NewLine, "   •   ");
             else if (!weekly) total.Text = "Daily total unavailable.";
             for (var date = start; date < end; date = date.AddDays(1))
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
                 var dayEntries = entries.Where(x => ReadString(x,"shiftDate") == date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                 var lines = dayEntries.Select(x => { DateTimeOffset.TryParse(ReadString(x, "atUtc"), out var at); var type = ReadString(x, "action") ?? "Punch"; var label = type == "DutyTransfer" ? "Transfer Duty - " + ReadString(x, "dutyStatus") : ActionLabel(type); var mountain = at.ToOffset(PayWeekArizonaOffset); var dateNote = mountain.Date == date ? "" : $" ({mountain:ddd MMM d})"; return $"{label} - {mountain:h:mm:ss tt}{dateNote}"; });
                 records.Children.Add(Label(dayEntries.Length == 0 ? "No punches recorded." : string.Join(Environment.NewLine, lines), 17, "#D7E5EE", false, 5));
-                if (weekly && dailyTotals.TryGetValue(date.ToString("yyyy-MM-dd"), out var day))
+                if (weekly && dailyTotals.TryGetValue(date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), out var day))
                     records.Children.Add(Label(PunchDailyTotalText(day), 17, "#B9E9E0", true, 8));
             }
         }
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         {
             var photos = new List<ByteArrayContent>();
             foreach (var path in receivingDraft.Photos) { var content = new ByteArrayContent(await System.IO.File.ReadAllBytesAsync(path)); content.Headers.ContentType = new("image/jpeg"); photos.Add(content); }
-            var receivingNumber = receivingDraft.Number ?? (long)employeeId!.GetHashCode() * 1_000_000_000L + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var receivingNumber = receivingDraft.Number ?? long.Parse(employeeId!, System.Globalization.CultureInfo.InvariantCulture) * 10_000_000_000_000L + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             receivingDraft.Number = receivingNumber; receivingDraft.Locked = true; SaveReceivingDraft();
             using var req = new HttpRequestMessage(receivingDraft.EditNumber.HasValue ? HttpMethod.Put : HttpMethod.Post, receivingDraft.EditNumber.HasValue ? $"{ApiRoot}/api/receivables/{receivingDraft.EditNumber}/photos" : $"{ApiRoot}/api/receivables"); req.Headers.Authorization = new("Bearer", sessionToken);
             using var multipart = new MultipartFormDataContent { { new StringContent(receivingNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)), "number" } };

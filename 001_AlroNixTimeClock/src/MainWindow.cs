@@ -89,10 +89,10 @@ public partial class MainWindow : Window
             save!.IsEnabled=false;
             try{
                 if(!editing){
-                    bool isProhibited=roleBoxes.Any(box=>box.IsChecked==true &&
+                    bool isProhibited=(true_id.Length>=2 && int.TryParse(true_id[..2], out int prefix) && prefix >= 90) ||
+                        roleBoxes.Any(box=>box.IsChecked==true &&
                         (box.Content?.ToString()?.ToLower().Contains("owner") == true ||
-                         box.Content?.ToString()?.ToLower().Contains("admin") == true ||
-                         (true_id.Length>=2 && int.TryParse(true_id[..2], out int prefix) && prefix >= 90)));
+                         box.Content?.ToString()?.ToLower().Contains("admin") == true));
                     if(isProhibited){
                         message.Text="This employee type is prohibited. Please select a standard employee profile.";
                         return;

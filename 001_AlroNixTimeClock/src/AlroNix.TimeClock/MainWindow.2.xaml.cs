@@ -452,7 +452,7 @@ public partial class MainWindow : Window
             const int chunkSize = 256 * 1024;
             string extension = NormalizeEmployeeDocumentExtension(dialog.FileName);
             using var start = new HttpRequestMessage(HttpMethod.Post, $"{ApiRoot}/api/employee-documents/employees/{Uri.EscapeDataString(targetEmployeeId)}/uploads")
-            { Content = JsonContent.Create(new { credentialType, expirationDate = expirationDate?.ToString("yyyy-MM-dd"), extension, byteLength = bytes.Length, totalChunks = (bytes.Length + chunkSize - 1) / chunkSize }) };
+            { Content = JsonContent.Create(new { credentialType, expirationDate = expirationDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), extension, byteLength = bytes.Length, totalChunks = (bytes.Length + chunkSize - 1) / chunkSize }) };
             start.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
             using var startResponse = await http.SendAsync(start);
             var startText = await startResponse.Content.ReadAsStringAsync();

@@ -266,6 +266,10 @@ public partial class MainWindow : Window
             card.Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = form };
             RootGrid.Children.Add(card);
         }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            MessageBox.Show(this, "Could not load equipment. Check connection and retry.", "Equipment", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
         finally { optionsResponse?.Dispose(); }
     }
     private async void MonitorApprovedMessages()
@@ -283,7 +287,7 @@ public partial class MainWindow : Window
             {
                 using var poll = new HttpRequestMessage(HttpMethod.Get, $"{ApiRoot}/api/notifications/poll?limit=10");
                 poll.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
-                var response = await http.SendAsync(poll, token);
+                using var response = await http.SendAsync(poll, token);
                 if (!response.IsSuccessStatusCode) continue;
                 using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
                 if (!json.RootElement.TryGetProperty("notifications", out var items)) continue;

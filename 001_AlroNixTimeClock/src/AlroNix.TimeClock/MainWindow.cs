@@ -208,6 +208,7 @@ public partial class MainWindow : Window
             LogUpdate($"Update check failed safely: {ex.GetType().Name}: {ex.Message}");
             if (updateWindow is not null)
             {
+                serverStatus.Text = "UPDATE • FAILED";
                 MessageBox.Show(this,
                     "The update did not complete. Your current time clock is still available. Check the network connection and try again on the next launch.",
                     "ALRONIX — UPDATE FAILED", MessageBoxButton.OK, MessageBoxImage.Warning);

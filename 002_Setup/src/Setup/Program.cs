@@ -241,9 +241,10 @@ internal static class Setup
         }
 
         object shell = Activator.CreateInstance(shellType)!;
+        object? shortcut = null;
         try
         {
-            object shortcut = shellType.InvokeMember(
+            shortcut = shellType.InvokeMember(
                 "CreateShortcut",
                 BindingFlags.InvokeMethod,
                 null,
@@ -260,6 +261,11 @@ internal static class Setup
         }
         finally
         {
+            if (shortcut is not null && Marshal.IsComObject(shortcut))
+            {
+                Marshal.FinalReleaseComObject(shortcut);
+            }
+
             if (Marshal.IsComObject(shell))
             {
                 Marshal.FinalReleaseComObject(shell);

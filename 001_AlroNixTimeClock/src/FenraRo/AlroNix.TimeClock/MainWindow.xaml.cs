@@ -242,7 +242,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
         {
             if (recordPicker.SelectedItem is AdminPunchItem record)
             {
-                corrected.Text = record.AtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+                corrected.Text = record.AtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             }
         };
         employeePicker.SelectionChanged += (_, _) => _ = RefreshAuditsAsync();
@@ -430,6 +430,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
         StackPanel form, TextBlock feedback, DispatchEmployeeOption employee)
     {
         form.Children.Clear();
+        form.Tag = employee;
         if (string.IsNullOrWhiteSpace(sessionToken))
         {
             return;
@@ -440,7 +441,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             using JsonDocument context = await AuthorizedJsonAsync(ApiRoot + "/api/equipment/self");
             using JsonDocument options = await AuthorizedJsonAsync(
                 ApiRoot + "/api/equipment/assign/" + Uri.EscapeDataString(targetId));
-            if (currentPage != "Dispatch Equipment" || string.IsNullOrWhiteSpace(sessionToken))
+            if (currentPage != "Dispatch Equipment" || string.IsNullOrWhiteSpace(sessionToken) || !ReferenceEquals(form.Tag, employee))
             {
                 return;
             }

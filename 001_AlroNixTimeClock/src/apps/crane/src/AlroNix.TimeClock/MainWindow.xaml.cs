@@ -137,12 +137,12 @@ public partial class MainWindow : Window
             using var response = await http.SendAsync(request);
             var body = await response.Content.ReadAsStringAsync();
             if (sessionToken != token) return;
-            using var json = JsonDocument.Parse(body);
             if (!response.IsSuccessStatusCode) {
                 dutyTransferMessage.Text = ReadError(body) ?? "The server did not accept this duty transfer.";
                 if (response.StatusCode == System.Net.HttpStatusCode.Forbidden) await LoadDutyStatusesAsync();
                 return;
             }
+            using var json = JsonDocument.Parse(body);
             currentDutyStatus = ReadString(json.RootElement, "currentDutyStatus") ?? dutyStatus;
             dutyTransferBusy = false;
             dutyPopup?.Close();

@@ -154,7 +154,7 @@ public partial class MainWindow
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
             using HttpResponseMessage response = await http.SendAsync(request);
             string body = await response.Content.ReadAsStringAsync();
-            if (response.IsSuccessStatusCode) { window.DialogResult = true; return; }
+            if (response.IsSuccessStatusCode) { if (window.IsVisible) window.DialogResult = true; return; }
             notice.Text = ReadError(body) ?? "The fuel usage was not accepted. Clock Out was not recorded.";
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)

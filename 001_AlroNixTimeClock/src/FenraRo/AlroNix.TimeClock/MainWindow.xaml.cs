@@ -245,7 +245,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
                 corrected.Text = record.AtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             }
         };
-        employeePicker.SelectionChanged += (_, _) => _ = RefreshAuditsAsync();
+        employeePicker.SelectionChanged += (_, _) => { recordPicker.ItemsSource = null; _ = RefreshAuditsAsync(); };
         refresh.Click += async (_, _) => await LoadYearPunchesAsync();
         save.Click += async (_, _) => await SavePunchCorrectionAsync();
         _ = LoadAdminDirectoryAsync();
@@ -278,7 +278,7 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             try
             {
                 using JsonDocument json = await AuthorizedJsonAsync(
-                    $"{ApiRoot}/api/admin/time-records/{Uri.EscapeDataString(employee.EmployeeId)}?year={day:yyyy}");
+                    $"{ApiRoot}/api/admin/time-records/{Uri.EscapeDataString(employee.EmployeeId)}?year={day.ToString("yyyy", System.Globalization.CultureInfo.InvariantCulture)}");
                 if (currentPage != "Admin Time Records" || !ReferenceEquals(employeePicker.SelectedItem, employee)) return;
                 AdminPunchItem[] punches = json.RootElement.EnumerateArray()
                     .Select(x => new AdminPunchItem(long.TryParse(ReadAdminValue(x, "id"), out long id) ? id : 0, ReadString(x, "action") ?? "",

@@ -138,8 +138,8 @@ public partial class MainWindow : Window
             var body = await response.Content.ReadAsStringAsync();
             if (sessionToken != token) return;
             if (!response.IsSuccessStatusCode) {
-                dutyTransferMessage.Text = ReadError(body) ?? "The server did not accept this duty transfer.";
                 if (response.StatusCode == System.Net.HttpStatusCode.Forbidden) await LoadDutyStatusesAsync();
+                dutyTransferMessage.Text = ReadError(body) ?? "The server did not accept this duty transfer.";
                 return;
             }
             using var json = JsonDocument.Parse(body);

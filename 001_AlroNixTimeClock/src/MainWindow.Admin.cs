@@ -7,9 +7,11 @@ using System.Windows.Threading;
 
 namespace AlroNix.TimeClock;
 
-// Administration: directory heading, shared role list, employee ID change and the maintenance progress window.
+// Administration: directory heading, shared role list, employee ID change, the maintenance progress window
+// and the members used by the temporary-PIN picker and the duty assignment dialog.
 public partial class MainWindow : Window
 {
+    private AdminAttendanceAssignment? duty;
     private string adminDirectoryAction="";
     private static string[] AdminEditableRoles()=>new[]{"Driver","Rigger","Rigging","Operator","Crane Operator","Shop","Dispatch","Sales","Admin","Administration","Owner","Rig","Accountant"};
     private void EmployeeSetup(){currentPage="Admin Employees";RenderPage();}
@@ -76,5 +78,10 @@ public partial class MainWindow : Window
             if(!failed){bar.IsIndeterminate=false;bar.Value=bar.Maximum;status.Text=successMessage;cancel.IsEnabled=false;await Task.Delay(milliseconds);}
             if(!closed)Close();
         }
+    }
+
+    private sealed partial record AdminEmployeeOption
+    {
+        public string Label => $"{DisplayName}  •  ID {EmployeeId}";
     }
 }

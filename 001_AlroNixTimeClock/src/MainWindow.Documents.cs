@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 namespace AlroNix.TimeClock;
 
-// Employee documents (issue 7): credential cards, renewed-document uploads and viewing a stored document.
+// Employee documents: credential cards, renewed-document uploads and viewing a stored document.
 public partial class MainWindow : Window
 {
     private sealed record EmployeeDocumentOption(string EmployeeId, string DisplayName)

@@ -1,9 +1,3 @@
-// ============================================================================
-//  File    : MainWindow.cs
-//  Layer   : Time Clock / Client
-//  Purpose : AlroNix employee login and navigation foundation.
-// ============================================================================
-
 namespace AlroNix.TimeClock;
 
 using System;
@@ -451,9 +445,6 @@ public partial class MainWindow : Window
         if (message is not null && loginMessage is not null) { loginMessage.Text = message; }
     }
 
-    // ------------------------------------------------------------------
-    // Section 4 - Authenticated navigation foundation
-    // ------------------------------------------------------------------
     // RenderPage method: builds the current workspace shell and the requested page.
     private void RenderPage()
     {

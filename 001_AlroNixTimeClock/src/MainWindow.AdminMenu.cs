@@ -460,10 +460,10 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
             {
                 using JsonDocument payload = JsonDocument.Parse(JsonSerializer.Serialize(new
                 {
-                    truckId = ((ComboBox)truck).SelectedValue,
-                    trailerId = ((ComboBox)trailer).SelectedValue,
-                    craneId = ((ComboBox)crane).SelectedValue,
-                    forkliftId = ((ComboBox)forklift).SelectedValue
+                    truckId = truck.SelectedValue,
+                    trailerId = trailer.SelectedValue,
+                    craneId = crane.SelectedValue,
+                    forkliftId = forklift.SelectedValue
                 }));
                 var (success, message) = await PostAsync(
                     ApiRoot + "/api/equipment/assign/" + Uri.EscapeDataString(targetId), payload.RootElement);

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         var warning = new Border
         {
             Margin = new Thickness(8, 0, 8, 10), Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
-            Background = (Brush)Brush("#433622"), BorderBrush = (Brush)Brush("#D69B37"), BorderThickness = new Thickness(1)
+            Background = Brush("#433622"), BorderBrush = Brush("#D69B37"), BorderThickness = new Thickness(1)
         };
         warning.Child = Label("Generating a temporary PIN immediately invalidates that employee's current PIN/password. The employee must use the temporary PIN to complete first-login setup and choose a new permanent credential.", 14, "#FFF2D5", true, 0);
         ((TextBlock)warning.Child).TextWrapping = TextWrapping.Wrap;
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
         var border = new Border
         {
             Margin = new Thickness(8, 5, 8, 7), Padding = new Thickness(16, 12, 16, 12), CornerRadius = new CornerRadius(10),
-            Background = (Brush)Brush("#FFF1D6"), BorderBrush = (Brush)Brush("#D8B45C"), BorderThickness = new Thickness(1)
+            Background = Brush("#FFF1D6"), BorderBrush = Brush("#D8B45C"), BorderThickness = new Thickness(1)
         };
         var stack = new StackPanel();
         stack.Children.Add(Label($"EXPIRATION REMINDER  •  {reminderEmployeeName} (ID {reminderEmployeeId})", 15, "#5B4215", true, 0));

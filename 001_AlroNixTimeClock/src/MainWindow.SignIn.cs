@@ -73,13 +73,13 @@ public partial class MainWindow : Window
         pageHistory.Clear();
         currentPage = "SignIn";
         ConfigureSignInShell();
-        ((UIElement)footerNav).Visibility = Visibility.Collapsed;
-        if (((FrameworkElement)serverBadge).Parent is Panel parent)
+        footerNav.Visibility = Visibility.Collapsed;
+        if (serverBadge.Parent is Panel parent)
         {
-            parent.Children.Remove((UIElement)(object)serverBadge);
+            parent.Children.Remove(serverBadge);
         }
         punchHistoryRequestVersion++;
-        ((Panel)pageGrid).Children.Clear();
+        pageGrid.Children.Clear();
         Grid content = new Grid
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         // The server badge belongs to the header in XAML; move it into the login box on this page.
         serverBadge.HorizontalAlignment = HorizontalAlignment.Center;
         serverBadge.Margin = new Thickness(0, 0, 0, 12);
-        panel.Children.Add((UIElement)(object)serverBadge);
+        panel.Children.Add(serverBadge);
         panel.Children.Add(Label("EMPLOYEE SIGN-IN", 23, "#FFFFFF", bold: true, textAlignment: TextAlignment.Center));
         panel.Children.Add(Label("Enter your employee credentials to continue.", 13, "#D9E8F2", false, 3, TextAlignment.Center));
         panel.Children.Add(Label("EMPLOYEE ID", 13, "#E2EDF4", bold: true, margin: 18));
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                 e.Handled = true;
             }
         };
-        panel.Children.Add((UIElement)(object)employeeIdBox);
+        panel.Children.Add(employeeIdBox);
         panel.Children.Add(Label("EMPLOYEE PASSWORD / PIN", 13, "#E2EDF4", bold: true, margin: 12));
         credentialBox = new PasswordBox
         {
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         {
             if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; await SignInAsync(); }
         };
-        panel.Children.Add((UIElement)(object)credentialBox);
+        panel.Children.Add(credentialBox);
         signInButton = new Button
         {
             Content = "SIGN IN",
@@ -160,10 +160,10 @@ public partial class MainWindow : Window
             Cursor = System.Windows.Input.Cursors.Hand
         };
         signInButton.Click += async (_, _) => await SignInAsync();
-        panel.Children.Add((UIElement)(object)signInButton);
+        panel.Children.Add(signInButton);
         loginMessage = Label("Authentication is verified by the AlroNix server.", 12, "#E1EBF2", false, 9, TextAlignment.Left);
         loginMessage.TextWrapping = TextWrapping.Wrap;
-        panel.Children.Add((UIElement)(object)loginMessage);
+        panel.Children.Add(loginMessage);
         Border notice = new Border
         {
             Margin = new Thickness(0, 14, 0, 0),
@@ -179,9 +179,9 @@ public partial class MainWindow : Window
         noticeBody.TextWrapping = TextWrapping.Wrap;
         noticeText.Children.Add(noticeBody);
         notice.Child = noticeText;
-        panel.Children.Add((UIElement)(object)notice);
+        panel.Children.Add(notice);
         box.Child = panel;
-        content.Children.Add((UIElement)box);
+        content.Children.Add(box);
         content.Children.Add(
             new TextBlock
             {
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold
             });
-        ((Panel)pageGrid).Children.Add((UIElement)(object)content);
+        pageGrid.Children.Add(content);
         employeeIdBox.Focus();
     }
 
@@ -421,10 +421,10 @@ public partial class MainWindow : Window
         mainTitle = login.MainTitle ?? "";
         hasAdminPrivileges = false;
         notifiedOutOfService.Clear();
-        if (administrationButton is not null) { ((UIElement)administrationButton).Visibility = Visibility.Collapsed; }
+        if (administrationButton is not null) { administrationButton.Visibility = Visibility.Collapsed; }
         _ = LoadEmployeeNavigationAsync();
         ConfigureDashboardShell();
-        ((UIElement)footerNav).Visibility = Visibility.Visible;
+        footerNav.Visibility = Visibility.Visible;
         pageHistory.Clear();
         currentPage = "Home";
         RenderPage();
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
     {
         punchHistoryRequestVersion++;
         messageActionButton = null;
-        ((Panel)pageGrid).Children.Clear();
+        pageGrid.Children.Clear();
         ScrollViewer scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         StackPanel content = new StackPanel { Margin = new Thickness(12, 8, 12, 14) };
         if (currentPage == "Home") { RenderHome(content); }
@@ -472,10 +472,10 @@ public partial class MainWindow : Window
         else if (currentPage == "Time Punches") { RenderPunchHistory(content); }
         else if (currentPage == "Employee Documents") { RenderEmployeeDocuments(content); }
         else { RenderFeature(content); }
-        ((ContentControl)scroll).Content = (object)content;
-        ((Panel)pageGrid).Children.Add((UIElement)(object)scroll);
-        ((ContentControl)backButton).Content = (object)(((currentPage == "Home") ? "←  SIGN OUT" : "←  PREVIOUS MENU"));
-        ((FrameworkElement)backButton).ToolTip = (object)(((currentPage == "Home") ? "Return to employee sign in" : "Return to the menu you came from"));
+        scroll.Content = content;
+        pageGrid.Children.Add(scroll);
+        backButton.Content = currentPage == "Home" ? "←  SIGN OUT" : "←  PREVIOUS MENU";
+        backButton.ToolTip = currentPage == "Home" ? "Return to employee sign in" : "Return to the menu you came from";
     }
 
     private string? employeeId;

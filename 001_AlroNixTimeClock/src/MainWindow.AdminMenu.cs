@@ -22,7 +22,7 @@ public partial class MainWindow : Window
 {
     private AdminDirectoryEmployee? adminEditingEmployee;
     private bool checkingOutOfServiceAlerts;
-    private static readonly string ApiRoot = Environment.GetEnvironmentVariable("ALRONIX_API_ROOT") ?? "https://api.timeclock.example";
+    private static readonly string ApiRoot = Environment.GetEnvironmentVariable("ALRONIX_API_ROOT") ?? ApiBaseUrl;
     private TextBox employeeIdBox = default!;
     private PasswordBox credentialBox = default!;
     private Button signInButton = default!;
@@ -202,10 +202,9 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
         WrapPanel filters = new() { Margin = new Thickness(8, 2, 8, 7) };
         ComboBox employeePicker = new()
         {
-            Width = 330, Height = 40, FontSize = 15, DisplayMemberPath = "ToString",
+            Width = 330, Height = 40, FontSize = 15,
             Margin = new Thickness(0, 0, 15, 0)
         };
-        employeePicker.DisplayMemberPath = "";
         DatePicker datePicker = new() { Width = 180, Height = 40, SelectedDate = DateTime.Today };
         filters.Children.Add(employeePicker); filters.Children.Add(datePicker);
         host.Children.Add(filters);

@@ -123,7 +123,6 @@ public partial class MainWindow
         window.Content = new ScrollViewer { Content = form, VerticalScrollBarVisibility=ScrollBarVisibility.Auto };
         cancel.Click += (_,_) => { window.DialogResult = false; };
         string submissionId = Guid.NewGuid().ToString("D");
-        bool saving = false;
         submit.Click += async (_,_) => await SubmitFuelUsageAsync(window, notice, submit, truckField, craneField, submissionId);
         return window.ShowDialog();
 

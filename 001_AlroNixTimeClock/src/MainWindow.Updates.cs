@@ -33,7 +33,7 @@ public partial class MainWindow : Window
                 return;
             }
             var json = await response.Content.ReadAsStringAsync();
-            var metadata = JsonSerializer.Deserialize<UpdateMetadata>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var metadata = JsonSerializer.Deserialize<UpdateMetadata>(json, JsonOptions);
             if (metadata is null || !string.Equals(metadata.Platform, "windows-x64", StringComparison.OrdinalIgnoreCase) ||
                 string.IsNullOrWhiteSpace(metadata.Filename) || string.IsNullOrWhiteSpace(metadata.Version) ||
                 string.IsNullOrWhiteSpace(metadata.Sha256) || string.IsNullOrWhiteSpace(metadata.Signature))

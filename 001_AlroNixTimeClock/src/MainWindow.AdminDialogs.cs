@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         RootGrid.Children.Add(card);
     }
 
-    private void AddAdminDutyButton(string page, string color, params string[] titles)
+    private void AddDutyWorkspaceButton(string page, string color, params string[] titles)
     {
         if (!roles.Any(role => titles.Contains(role))) return;
         var button = NavButton(page, color, 170, () => OpenPage(page));
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         var form = new StackPanel();
         form.Children.Add(Label("ASSIGN DUTY EQUIPMENT", 13, "#DCE8F0", true, 12, TextAlignment.Left));
 
-        ComboBox ui(string label, string propertyName, string current)
+        ComboBox UnitPicker(string label, string propertyName, string current)
         {
             form.Children.Add(Label(label.ToUpperInvariant(), 13, "#DCE8F0", true, 12, TextAlignment.Left));
             var values = new List<string> { "None" };
@@ -168,10 +168,10 @@ public partial class MainWindow : Window
             return box;
         }
 
-        var truck = ui("Truck", "equipment.trucks", current.TruckUnitNumber);
-        var trailer = ui("Trailer", "equipment.trailers", current.TrailerUnitNumber);
-        var crane = ui("Crane", "equipment.cranes", current.CraneUnitNumber);
-        var forklift = ui("Forklift", "equipment.forklifts", current.ForkliftUnitNumber);
+        var truck = UnitPicker("Truck", "equipment.trucks", current.TruckUnitNumber);
+        var trailer = UnitPicker("Trailer", "equipment.trailers", current.TrailerUnitNumber);
+        var crane = UnitPicker("Crane", "equipment.cranes", current.CraneUnitNumber);
+        var forklift = UnitPicker("Forklift", "equipment.forklifts", current.ForkliftUnitNumber);
         var message = new TextBlock { Foreground = Brush("#FBBF24"), FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
         form.Children.Add(message);
         var submit = Action(canSelfAssign ? "Save Equipment" : "Permission Required", "#1F7A8C");
@@ -185,10 +185,10 @@ public partial class MainWindow : Window
             message.Text = "Saving equipment assignment…";
             try
             {
-                string? U(ComboBox b) => (string?)b.SelectedItem is { } value && value != "None" && System.Text.RegularExpressions.Regex.IsMatch(value, @"^[A-Za-z0-9-]{1,40}$") ? value.ToUpperInvariant() : null;
+                string? SelectedUnit(ComboBox box) => (string?)box.SelectedItem is { } value && value != "None" && System.Text.RegularExpressions.Regex.IsMatch(value, @"^[A-Za-z0-9-]{1,40}$") ? value.ToUpperInvariant() : null;
                 using var saveRequest = new HttpRequestMessage(HttpMethod.Post, $"{ApiRoot}/api/equipment/self");
                 saveRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
-                saveRequest.Content = JsonContent.Create(new { truckUnitNumber = U(truck), trailerUnitNumber = U(trailer), craneUnitNumber = U(crane), forkliftUnitNumber = U(forklift) });
+                saveRequest.Content = JsonContent.Create(new { truckUnitNumber = SelectedUnit(truck), trailerUnitNumber = SelectedUnit(trailer), craneUnitNumber = SelectedUnit(crane), forkliftUnitNumber = SelectedUnit(forklift) });
                 using var saveResponse = await http.SendAsync(saveRequest);
                 var body = await saveResponse.Content.ReadAsStringAsync();
                 if (!saveResponse.IsSuccessStatusCode) { message.Text = ReadError(body) ?? "The assignment was not saved."; return; }
@@ -239,8 +239,8 @@ public partial class MainWindow : Window
             var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) };
             actions.Children.Add(NavButton("Cancel", "#8393A6", 140, () => { duty = null; RenderPage(); }));
             System.Windows.Controls.Button save = null!;
-            save = Action("Save", "#1F7A8C", 140, async (_, _e) => {
-                string? U(ComboBox b) => (string?)b.SelectedItem is { } value && value != "None" ? value : null;
+            save = Action("Save", "#1F7A8C", 140, async (_, _) => {
+                string? SelectedUnit(ComboBox box) => (string?)box.SelectedItem is { } value && value != "None" ? value : null;
                 if (string.IsNullOrWhiteSpace(sessionToken)) return;
                 save.IsEnabled = false;
                 feedback.Text = $"Saving equipment for {employee}…";
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiRoot}/api/equipment/assign/{Uri.EscapeDataString(targetId)}");
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessionToken);
-                    request.Content = JsonContent.Create(new { truckUnitNumber = U(truck), trailerUnitNumber = U(trailer), craneUnitNumber = U(crane), forkliftUnitNumber = U(forklift) });
+                    request.Content = JsonContent.Create(new { truckUnitNumber = SelectedUnit(truck), trailerUnitNumber = SelectedUnit(trailer), craneUnitNumber = SelectedUnit(crane), forkliftUnitNumber = SelectedUnit(forklift) });
                     using var response = await http.SendAsync(request);
                     var body = await response.Content.ReadAsStringAsync();
                     if (!response.IsSuccessStatusCode) { feedback.Text = ReadError(body) ?? "Assignment was not saved."; return; }

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         if(string.IsNullOrWhiteSpace(sessionToken))throw new InvalidOperationException("Please sign in again.");
         using var req=new HttpRequestMessage(HttpMethod.Get,$"{ApiRoot}/api/admin/employees");req.Headers.Authorization=new AuthenticationHeaderValue("Bearer",sessionToken);using var resp=await http.SendAsync(req);string payload=await resp.Content.ReadAsStringAsync();if(!resp.IsSuccessStatusCode)throw new InvalidOperationException(ReadError(payload)??$"The employee list could not be loaded (HTTP {(int)resp.StatusCode}).");
         using var doc=JsonDocument.Parse(payload);if(doc.RootElement.ValueKind!=JsonValueKind.Array)throw new JsonException("The server returned an invalid employee list.");
-        return doc.RootElement.EnumerateArray().Select(x=>new AdminDirectoryEmployee(ReadString(x,"employeeId")??"",ReadString(x,"displayName")??"Employee",ReadString(x,"mainTitle")??"",TryGetProperty(x,"isActive",out var ac)&&ac.ValueKind==JsonValueKind.True,TryGetProperty(x,"hasCredential",out var hc)&&hc.ValueKind==JsonValueKind.True,TryGetProperty(x,"dutyStatuses",out var duties)&&duties.ValueKind==JsonValueKind.Array?duties.EnumerateArray().Where(v=>v.ValueKind==JsonValueKind.String).Select(v=>v.GetString()??"").Where(v=>v.Length>0).ToArray():Array.Empty<string>())).Where(x=>x.EmployeeId.Length>0).OrderByDescending(x=>x.IsActive).ThenBy(x=>x.DisplayName).ToList();
+        return doc.RootElement.EnumerateArray().Select(x=>new AdminDirectoryEmployee(ReadString(x,"employeeId")??"",ReadString(x,"displayName")??"Employee",ReadString(x,"mainTitle")??"",TryGetProperty(x,"isActive",out var active)&&active.ValueKind==JsonValueKind.True,TryGetProperty(x,"hasCredential",out var hasCredential)&&hasCredential.ValueKind==JsonValueKind.True,TryGetProperty(x,"dutyStatuses",out var duties)&&duties.ValueKind==JsonValueKind.Array?duties.EnumerateArray().Where(v=>v.ValueKind==JsonValueKind.String).Select(v=>v.GetString()??"").Where(v=>v.Length>0).ToArray():Array.Empty<string>())).Where(x=>x.EmployeeId.Length>0).OrderByDescending(x=>x.IsActive).ThenBy(x=>x.DisplayName).ToList();
     }
     private void RenderAdminEmployeeDirectory(Panel host)
     {
@@ -36,19 +36,19 @@ public partial class MainWindow : Window
         var edit=NavButton("EDIT EMPLOYEE / DUTIES","#137BC4",225,() => { if(selector.SelectedItem is not AdminDirectoryEmployee e)return; adminEditingEmployee=e; OpenPage("Admin Employee Editor"); });
         var pin=NavButton("SET PIN / PASSWORD","#946F13",220,() => { if(selector.SelectedItem is AdminDirectoryEmployee e&&e.IsActive)ShowAdminCredentialDialog(e,message); });
         var changeId=NavButton("CHANGE EMPLOYEE ID","#CC9A13",220,() => { if(selector.SelectedItem is AdminDirectoryEmployee e&&e.EmployeeId!="01")ShowAdminEmployeeIdChangeDialog(e,message); });
-        var temp=NavButton("GENERATE TEMPORARY PIN","#14844E",245,() => {OpenPage("Admin Temporary PIN");});
+        var temporaryPin=NavButton("GENERATE TEMPORARY PIN","#14844E",245,() => {OpenPage("Admin Temporary PIN");});
         var disable=NavButton("REMOVE / REACTIVATE","#B52F34",225,async () => { if(selector.SelectedItem is AdminDirectoryEmployee e)await ChangeAdminEmployeeActivationAsync(e,message); });
-        foreach(var button in new[]{edit,pin,changeId,temp,disable}){button.Margin=new Thickness(5,6,5,6);actionRow.Children.Add(button);}
-        edit.IsEnabled=false;changeId.IsEnabled=false;pin.IsEnabled=false;disable.IsEnabled=false;temp.IsEnabled=false;
+        foreach(var button in new[]{edit,pin,changeId,temporaryPin,disable}){button.Margin=new Thickness(5,6,5,6);actionRow.Children.Add(button);}
+        edit.IsEnabled=false;changeId.IsEnabled=false;pin.IsEnabled=false;disable.IsEnabled=false;temporaryPin.IsEnabled=false;
         selector.SelectionChanged += (_,_)=>
         {
             var item=selector.SelectedItem as AdminDirectoryEmployee;
             edit.IsEnabled=item!=null;changeId.IsEnabled=item!=null&&item.EmployeeId!="01";pin.IsEnabled=item?.IsActive==true;disable.IsEnabled=item!=null&&item.EmployeeId!="01"&&item.EmployeeId!=employeeId;
             if(item!=null)details.Text=$"Employee ID: {item.EmployeeId}\nName: {item.DisplayName}\n"+$"Title: {(item.MainTitle.Length==0?"not set":item.MainTitle)}\n"+$"Duties: {(item.DutyStatuses.Length==0?"none":string.Join(", ",item.DutyStatuses))}\n"+$"Status: {(item.IsActive?"Active":"Inactive")}  •  PIN/password: {(item.HasCredential?"set":"not set")}";
         };
-        _=LoadDirectoryForPageAsync(selector,message,temp);
+        _=LoadDirectoryForPageAsync(selector,message,temporaryPin);
     }
-    private async Task LoadDirectoryForPageAsync(ListBox selector,TextBlock message,Button temp)
+    private async Task LoadDirectoryForPageAsync(ListBox selector,TextBlock message,Button temporaryPin)
     {
         try
         {
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             if(employees.Count>0)
             {
                 selector.SelectedIndex=0;
-                temp.IsEnabled = true;
+                temporaryPin.IsEnabled = true;
                 message.Text=$"{employees.Count} employee records loaded. Select an employee to continue.";
             }
             else
@@ -71,8 +71,8 @@ public partial class MainWindow : Window
         var editing=adminEditingEmployee!=null;var target=adminEditingEmployee;
         AddScreenHeading(host,editing?"ADMINISTRATION • EDIT EMPLOYEE":"ADMINISTRATION • ADD EMPLOYEE","Edit the company employee record and assign multiple roles / duties.",true);
         var message=Label(editing?"Employee ID is fixed for an existing record; changing IDs requires a separate migration.":"Enter a new employee ID and name, then choose roles and duties.",14,"#DCE8F0",false,8,TextAlignment.Left);message.TextWrapping=TextWrapping.Wrap;host.Children.Add(message);
-        TextBox ph(string caption,string value,bool enabled){host.Children.Add(Label(caption,14,"#FFFFFF",true,10,TextAlignment.Left,new Thickness(8,12,8,3)));var box=new TextBox{Text=value,IsEnabled=enabled,Height=42,FontSize=17,Margin=new Thickness(8,0,8,8),Padding=new Thickness(10,7,10,4)};host.Children.Add(box);return box;}
-        var id=ph("EMPLOYEE ID",target?.EmployeeId??"",!editing);var name=ph("EMPLOYEE NAME",target?.DisplayName??"",true);var title=ph("JOB TITLE (OPTIONAL)",target?.MainTitle??"",true);
+        TextBox Field(string caption,string value,bool enabled){host.Children.Add(Label(caption,14,"#FFFFFF",true,10,TextAlignment.Left,new Thickness(8,12,8,3)));var box=new TextBox{Text=value,IsEnabled=enabled,Height=42,FontSize=17,Margin=new Thickness(8,0,8,8),Padding=new Thickness(10,7,10,4)};host.Children.Add(box);return box;}
+        var id=Field("EMPLOYEE ID",target?.EmployeeId??"",!editing);var name=Field("EMPLOYEE NAME",target?.DisplayName??"",true);var title=Field("JOB TITLE (OPTIONAL)",target?.MainTitle??"",true);
         host.Children.Add(Label("ROLES / DUTIES (SELECT ALL THAT APPLY)",15,"#FFFFFF",true,16,TextAlignment.Left));
         var currentDuties=new HashSet<string>(target?.DutyStatuses??Array.Empty<string>(),StringComparer.OrdinalIgnoreCase);
         var options=AdminEditableRoles();
@@ -85,11 +85,11 @@ public partial class MainWindow : Window
         host.Children.Add(roles);
         Button? save=null;save=NavButton(editing?"SAVE EMPLOYEE CHANGES":"ADD EMPLOYEE","#14844E",280, async () =>
         {
-            var true_id=target?.EmployeeId??id.Text;
+            var recordId=target?.EmployeeId??id.Text;
             save!.IsEnabled=false;
             try{
                 if(!editing){
-                    bool isProhibited=(true_id.Length>=2 && int.TryParse(true_id[..2], out int prefix) && prefix >= 90) ||
+                    bool isProhibited=(recordId.Length>=2 && int.TryParse(recordId[..2], out int prefix) && prefix >= 90) ||
                         roleBoxes.Any(box=>box.IsChecked==true &&
                         (box.Content?.ToString()?.ToLower().Contains("owner") == true ||
                          box.Content?.ToString()?.ToLower().Contains("admin") == true));
@@ -98,11 +98,11 @@ public partial class MainWindow : Window
                         return;
                     }
                 }
-                await using var op=new MaintenanceOperation($"{(editing?"Update":"Add")} employee {true_id}",
-                    $"{(editing?$"Employee {true_id} was updated.":$"Employee {true_id} was added.")}",2400){ Owner=this };
+                await using var op=new MaintenanceOperation($"{(editing?"Update":"Add")} employee {recordId}",
+                    $"{(editing?$"Employee {recordId} was updated.":$"Employee {recordId} was added.")}",2400){ Owner=this };
                 await op.StartAsync();
                 try{
-                    using var payload=JsonContent.Create(new{EmployeeId=true_id,DisplayName=name.Text,MainTitle=title.Text,DutyStatuses=roleBoxes.Where(b=>b.IsChecked==true).Select(b=>(string)b.Content).ToArray(),IsActive=target?.IsActive??true});
+                    using var payload=JsonContent.Create(new{EmployeeId=recordId,DisplayName=name.Text,MainTitle=title.Text,DutyStatuses=roleBoxes.Where(b=>b.IsChecked==true).Select(b=>(string)b.Content).ToArray(),IsActive=target?.IsActive??true});
                     var method=editing?HttpMethod.Put:HttpMethod.Post;
                     using var req=new HttpRequestMessage(method,editing?$"{ApiRoot}/api/admin/employees/{Uri.EscapeDataString(target!.EmployeeId)}":$"{ApiRoot}/api/admin/employees")
                     {

@@ -437,15 +437,15 @@ SR8XzNz1p2AESvn8B87ldB5nE+fttX5kD9Qyoo0qXeh5AgMBAAE=
         string targetId = employee.EmployeeId;
         try
         {
-            using JsonDocument context = await AuthorizedJsonAsync(ApiRoot + "/api/equipment/self");
-            using JsonDocument options = await AuthorizedJsonAsync(
+            using JsonDocument unitLists = await AuthorizedJsonAsync(ApiRoot + "/api/equipment/self");
+            using JsonDocument assignment = await AuthorizedJsonAsync(
                 ApiRoot + "/api/equipment/assign/" + Uri.EscapeDataString(targetId));
             if (currentPage != "Dispatch Equipment" || string.IsNullOrWhiteSpace(sessionToken) || !ReferenceEquals(form.Tag, employee))
             {
                 return;
             }
-            JsonElement selection = options.RootElement;
-            JsonElement sources = context.RootElement;
+            JsonElement selection = assignment.RootElement;
+            JsonElement sources = unitLists.RootElement;
             form.Children.Clear();
             form.Children.Add(Label($"EQUIPMENT FOR: {employee}", 18, "#B9E9E0", true, 9));
             ComboBox AssignmentPicker(JsonElement units, string caption, string key, string? current) => EquipmentSelector(form, units, caption, key, current);

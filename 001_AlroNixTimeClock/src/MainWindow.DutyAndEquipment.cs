@@ -79,10 +79,10 @@ public partial class MainWindow : Window
         if (dutyWorkspaceButtons is null || (currentPage != "DutyTransfer" && currentPage != "Home")) return;
 
         dutyWorkspaceButtons.Children.Clear();
-        AddAdminDutyButton("Operators", "#0875C2", "operator", "operators", "crane operator");
-        AddAdminDutyButton("Riggers", "#D96A0D", "rigger", "riggers", "rigging");
-        AddAdminDutyButton("Dispatch", "#07834D", "dispatch", "dispatcher");
-        AddAdminDutyButton("Shop", "#B32628", "shop", "mechanic", "shop mechanic");
+        AddDutyWorkspaceButton("Operators", "#0875C2", "operator", "operators", "crane operator");
+        AddDutyWorkspaceButton("Riggers", "#D96A0D", "rigger", "riggers", "rigging");
+        AddDutyWorkspaceButton("Dispatch", "#07834D", "dispatch", "dispatcher");
+        AddDutyWorkspaceButton("Shop", "#B32628", "shop", "mechanic", "shop mechanic");
     }
 
     async Task LoadDutyStatusesAsync() {

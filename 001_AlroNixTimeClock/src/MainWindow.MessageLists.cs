@@ -23,14 +23,14 @@ public partial class MainWindow
             using var request=new HttpRequestMessage(HttpMethod.Get,ApiRoot + "/api/messages");
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",sessionToken);
             using var response=await http.SendAsync(request);
-            var server=await response.Content.ReadAsStringAsync();
+            var content=await response.Content.ReadAsStringAsync();
             if(currentPage is not "Messages")return;
             if(!response.IsSuccessStatusCode)
             {
-                status.Text=ReadError(server)??"Could not load messages.";
+                status.Text=ReadError(content)??"Could not load messages.";
                 return;
             }
-            using var document=JsonDocument.Parse(server);
+            using var document=JsonDocument.Parse(content);
             inbox.Children.Clear();
             var empty=document.RootElement.ValueKind!=JsonValueKind.Array||document.RootElement.GetArrayLength()==0;
             if(empty)inbox.Children.Add(Label("No messages yet.",14,"#DCE8F0",false,4));
@@ -113,11 +113,11 @@ public partial class MainWindow
             using var request=new HttpRequestMessage(HttpMethod.Get,ApiRoot + "/api/messages/sent");
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
             using var response=await http.SendAsync(request);
-            var server=await response.Content.ReadAsStringAsync();
+            var content=await response.Content.ReadAsStringAsync();
             if(currentPage!="Messages"||sessionToken!=token)return;
             sent.Children.Clear();
-            if(!response.IsSuccessStatusCode){sent.Children.Add(Label(ReadError(server)??"Could not load sent messages.",14,"#DCE8F0",false,3));return;}
-            using var document=JsonDocument.Parse(server);
+            if(!response.IsSuccessStatusCode){sent.Children.Add(Label(ReadError(content)??"Could not load sent messages.",14,"#DCE8F0",false,3));return;}
+            using var document=JsonDocument.Parse(content);
             if(document.RootElement.ValueKind!=JsonValueKind.Array||document.RootElement.GetArrayLength()==0)
                 sent.Children.Add(Label("No sent messages yet.",14,"#DCE8F0",false,3));
             else foreach(var item in document.RootElement.EnumerateArray())

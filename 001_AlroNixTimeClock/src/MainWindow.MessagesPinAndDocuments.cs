@@ -88,7 +88,7 @@ public partial class MainWindow : Window
                 {
                     Width = 840, Margin = new Thickness(8,5,8,5), Padding = new Thickness(16,10,16,10), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
                     Background = Brushes.White, BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand,
-                    Content = new TextBlock { Text = $"{(isRead ? "" : "● ")}{sender}\n{text}\n{FormatEmergencyUtcForDisplay(sentAt)}", Foreground = Brush(isRead ? "#0A2740" : "#0D83A7"), FontSize = 16, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center }
+                    Content = new TextBlock { Text = $"{(isRead ? "" : "● ")}{sender}\n{text}\n{FormatSentAtForDisplay(sentAt)}", Foreground = Brush(isRead ? "#0A2740" : "#0D83A7"), FontSize = 16, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center }
                 };
                 row.Click += async (_, _) => { await MarkMessageReadAsync(messageId); RenderPage(); };
                 inbox.Children.Add(row);
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         await CheckUnreadMessagesAsync(false);
     }
 
-    private static string FormatEmergencyUtcForDisplay(string sentAtUtc) =>
+    private static string FormatSentAtForDisplay(string sentAtUtc) =>
         DateTimeOffset.TryParse(sentAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var sent)
             ? sent.ToLocalTime().ToString("dddd, MMMM d, yyyy 'at' h:mm tt", CultureInfo.CurrentCulture)
             : "Time not available";
